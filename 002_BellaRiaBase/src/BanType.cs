@@ -1,0 +1,12 @@
+namespace BellaRia.Base;
+
+public enum BanType
+{
+	PublicSoft,
+	PublicStandard,
+	PublicHard,
+	Mute,
+	Spectator,
+	Account,
+	Listing
+}

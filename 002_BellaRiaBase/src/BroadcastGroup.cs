@@ -1,0 +1,10 @@
+namespace BellaRia.Base;
+
+public enum BroadcastGroup
+{
+	Public,
+	AllContacts,
+	SpecificContacts,
+	BroadcastKey,
+	ConnectionIds
+}

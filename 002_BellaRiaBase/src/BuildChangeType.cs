@@ -1,0 +1,10 @@
+namespace BellaRia.Base;
+
+public enum BuildChangeType
+{
+	Feature,
+	Tweak,
+	Optimization,
+	Security,
+	Bugfix
+}

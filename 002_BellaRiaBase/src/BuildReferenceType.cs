@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum BuildReferenceType
+{
+	Invalid,
+	VersionNumber,
+	ChannelId,
+	LatestInBranch
+}

@@ -1,0 +1,10 @@
+namespace BellaRia.Base;
+
+public enum BuildStatus
+{
+	Nonexistent,
+	ScheduledToBuild,
+	Building,
+	Built,
+	FailedToBuild
+}

@@ -1,0 +1,3 @@
+namespace BellaRia.Base;
+
+public delegate (bool success, object value) CloudVariableParser(string value);

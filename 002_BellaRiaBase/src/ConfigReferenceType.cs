@@ -1,0 +1,8 @@
+namespace BellaRia.Base;
+
+public enum ConfigReferenceType
+{
+	Invalid,
+	ConfigId,
+	ChannelId
+}

@@ -1,0 +1,11 @@
+namespace BellaRia.Base;
+
+public enum ContactStatus
+{
+	None,
+	SearchResult,
+	Requested,
+	Ignored,
+	Blocked,
+	Accepted
+}

@@ -1,0 +1,8 @@
+using System.Collections;
+
+namespace BellaRia.Base;
+
+public interface ISanitizableCollection
+{
+    IEnumerable EntitiesToSanitize();
+}

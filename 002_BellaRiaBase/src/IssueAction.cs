@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum IssueAction
+{
+	None,
+	Close,
+	Update,
+	RequestResolveConfirmation
+}

@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum LaunchShoutoutType
+{
+	TextSmall,
+	TextLarge,
+	Verbal,
+	Sponsor
+}

@@ -1,0 +1,10 @@
+namespace BellaRia.Base;
+
+public enum MessageType
+{
+	Text,
+	Object,
+	Sound,
+	SessionInvite,
+	InviteRequest
+}

@@ -1,0 +1,7 @@
+namespace BellaRia.Base;
+
+public enum NetworkNodeType
+{
+	LNL_NAT,
+	LNL_Relay
+}

@@ -1,0 +1,3 @@
+namespace BellaRia.Base;
+
+public class NullOnExternalAttribute : Attribute;

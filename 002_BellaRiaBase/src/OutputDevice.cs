@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum OutputDevice
+{
+	Unknown,
+	Screen,
+	VR,
+	Camera
+}

@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum QuotaType
+{
+	Base,
+	Normal,
+	Share,
+	Unlimited
+}

@@ -1,0 +1,7 @@
+namespace BellaRia.Base;
+
+public enum SaveAsOwner
+{
+	LocalMachine,
+	CloudUser
+}

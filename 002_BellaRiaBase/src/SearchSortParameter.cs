@@ -1,0 +1,11 @@
+namespace BellaRia.Base;
+
+public enum SearchSortParameter
+{
+	CreationDate,
+	LastUpdateDate,
+	FirstPublishTime,
+	TotalVisits,
+	Name,
+	Random
+}

@@ -1,0 +1,6 @@
+namespace BellaRia.Base;
+
+[AttributeUsage(AttributeTargets.Class)]
+public class SensitiveEntityAttribute : Attribute
+{
+}

@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum SessionLoginType
+{
+	UNKNOWN,
+	Password,
+	Saml2,
+	Migration
+}

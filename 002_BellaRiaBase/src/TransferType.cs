@@ -1,0 +1,8 @@
+namespace BellaRia.Base;
+
+public enum TransferType
+{
+	User2User,
+	Generation,
+	Tip
+}

@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum UploadState
+{
+	UploadingChunks,
+	Finalizing,
+	Uploaded,
+	Failed
+}

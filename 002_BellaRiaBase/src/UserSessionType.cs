@@ -1,0 +1,10 @@
+namespace BellaRia.Base;
+
+public enum UserSessionType
+{
+	Unknown,
+	GraphicalClient,
+	ChatClient,
+	Headless,
+	Bot
+}

@@ -1,0 +1,9 @@
+namespace BellaRia.Base;
+
+public enum VerificationKeyUse
+{
+	NONE,
+	CheckContact,
+	AccessRecord,
+	AccessBans
+}
