@@ -57,9 +57,9 @@ public class ApiClient
 	}
 
 
-	public Task<CloudResult<T>> GET<T>(string resource, TimeSpan? timeout = null, bool throwOnError = true) where T : class, new()
+	public Task<CloudResult<T>> GET<T>(string resource, TimeSpan? timeout = null, bool throwOnError = true, bool authenticate = true) where T : class, new()
 	{
-		return RunRequest<T>(() => CreateRequest(resource, HttpMethod.Get), timeout, throwOnError);
+		return RunRequest<T>(() => CreateRequest(resource, HttpMethod.Get, allowAuthentication: authenticate), timeout, throwOnError);
 	}
 	
 	public Task<CloudResult<T>> HEAD<T>(string resource, TimeSpan? timeout = null, bool throwOnError = true) where T : class, new()
@@ -67,11 +67,11 @@ public class ApiClient
 		return RunRequest<T>(() => CreateRequest(resource, HttpMethod.Head), timeout, throwOnError);
 	}
 
-	public Task<CloudResult<T>> POST<T>(string resource, object? entity, TimeSpan? timeout = null, string? totpCode = null,bool throwOnError = true, Action<HttpRequestMessage>? postprocessRequest = null) where T : class, new()
+	public Task<CloudResult<T>> POST<T>(string resource, object? entity = null, TimeSpan? timeout = null, string? totp = null,bool throwOnError = true, Action<HttpRequestMessage>? setup = null, bool authenticate = true) where T : class, new()
 	{
 		return RunRequest<T>(() => 
 		{
-			HttpRequestMessage message = CreateRequest(resource, HttpMethod.Post, totpCode, postprocessRequest);
+			HttpRequestMessage message = CreateRequest(resource, HttpMethod.Post, totp, setup, authenticate);
 			if (entity != null)
 			{
 				AddBody(message, entity);
@@ -101,7 +101,7 @@ public class ApiClient
 		}, timeout, throwOnError);
 	}
 	
-	public Task<CloudResult<T>> PATCH<T>(string resource, object? entity, TimeSpan? timeout = null,bool throwOnError = true, string? totpCode = null, Action<HttpRequestMessage>? postprocessRequest = null) where T : class, new()
+	public Task<CloudResult<T>> PATCH<T>(string resource, object? entity = null, TimeSpan? timeout = null,bool throwOnError = true, string? totpCode = null, Action<HttpRequestMessage>? postprocessRequest = null) where T : class, new()
 	{
 		return RunRequest<T>(() => 
 		{
@@ -136,11 +136,11 @@ public class ApiClient
 		return RunRequest(() => CreateRequest(resource, COPY_METHOD, totpCode, postprocessRequest), timeout, throwOnError);
 	}
 
-	public Task<CloudResult> POST(string resource, object? entity, TimeSpan? timeout = null, string? totpCode = null, bool throwOnError = true)
+	public Task<CloudResult> POST(string resource, object? entity = null, TimeSpan? timeout = null, string? totpCode = null, bool throwOnError = true, bool authenticate = true)
 	{
 		return RunRequest(() => 
 		{
-			HttpRequestMessage message = CreateRequest(resource, HttpMethod.Post, totpCode);
+			HttpRequestMessage message = CreateRequest(resource, HttpMethod.Post, totpCode, allowAuthentication: authenticate);
 			if (entity != null)
 			{
 				AddBody(message, entity);
@@ -184,11 +184,11 @@ public class ApiClient
 		}, TimeSpan.FromMinutes(60), true);
 	}
 	
-	public Task<CloudResult> PUT(string resource, object? entity, TimeSpan? timeout = null, bool throwOnError = true)
+	public Task<CloudResult> PUT(string resource, object? entity, TimeSpan? timeout = null, bool throwOnError = true, bool authenticate = true)
 	{
 		return RunRequest(() => 
 		{
-			HttpRequestMessage message = CreateRequest(resource, HttpMethod.Put);
+			HttpRequestMessage message = CreateRequest(resource, HttpMethod.Put, allowAuthentication: authenticate);
 			if (entity != null)
 			{
 				AddBody(message, entity);
@@ -197,7 +197,7 @@ public class ApiClient
 		}, timeout, throwOnError);
 	}
 	
-	public Task<CloudResult> PATCH(string resource, object? entity, TimeSpan? timeout = null,bool throwOnError = true, string? totpCode = null, Action<HttpRequestMessage>? postprocessRequest = null)
+	public Task<CloudResult> PATCH(string resource, object? entity = null, TimeSpan? timeout = null,bool throwOnError = true, string? totpCode = null, Action<HttpRequestMessage>? postprocessRequest = null)
 	{
 		return RunRequest(() => 
 		{
@@ -216,7 +216,9 @@ public class ApiClient
 	}
 
 
-	public HttpRequestMessage CreateRequest(string resource, HttpMethod method, string? totpCode = null, Action<HttpRequestMessage>? postprocess = null)
+	public HttpRequestMessage CreateRequest(Uri resource) => CreateRequest(resource.AbsoluteUri, HttpMethod.Get);
+
+	public HttpRequestMessage CreateRequest(string resource, HttpMethod method, string? totpCode = null, Action<HttpRequestMessage>? postprocess = null, bool allowAuthentication = true)
 	{
 		bool authenticate;
 		if(Uri.IsWellFormedUriString(resource, UriKind.Relative))
@@ -241,7 +243,7 @@ public class ApiClient
 			throw new ArgumentException("Resource is neither relative nor absolute URL");
 		}
 
-		return CreateRequest(new Uri(resource), authenticate, method, totpCode, postprocess);
+		return CreateRequest(new Uri(resource), authenticate && allowAuthentication, method, totpCode, postprocess);
 	}
 
 	public HttpRequestMessage CreateRequest(Uri resource, bool authenticate, HttpMethod method, string? totpCode = null, Action<HttpRequestMessage>? postprocess = null)

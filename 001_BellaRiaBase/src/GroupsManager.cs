@@ -1,4 +1,3 @@
-using Enums.NET;
 using System;
 using System.Collections.Generic;
 using System.Linq;

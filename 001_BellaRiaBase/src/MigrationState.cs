@@ -11,5 +11,6 @@ public enum MigrationState
     Waiting,
     Migrating,
     Completed,
-    Failed
+    Failed,
+    Pending = Waiting,
 }

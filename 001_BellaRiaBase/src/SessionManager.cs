@@ -40,6 +40,10 @@ public class SessionManager : BellaRiaModule
 		}
 	}
 
+	public new string CurrentUserID => CurrentUser?.Id;
+
+	public string CurrentUsername => CurrentUser?.Username;
+
 	public UserSession CurrentSession
 	{
 		get => _currentSession;

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Elements.Core;
-using BellaRia.Base.Models;
 
 namespace BellaRia.Base
 {

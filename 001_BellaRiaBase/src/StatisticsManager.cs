@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using BellaRia.Base.Models;
 using Newtonsoft.Json;
 using System.Text.Json;
 using System.Net;
@@ -120,7 +119,7 @@ namespace BellaRia.Base
                         {
                             using (Stream responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                             {
-                                var entity = await JsonSerializer.DeserializeAsync<ServerStatistics>(responseStream).ConfigureAwait(false);
+                                var entity = await System.Text.Json.JsonSerializer.DeserializeAsync<ServerStatistics>(responseStream).ConfigureAwait(false);
                                 return new CloudResult<ServerStatistics>(entity, HttpStatusCode.OK, null, 1);
                             }
                         }

@@ -1,4 +1,3 @@
-using BellaRia.Base.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;

@@ -1,7 +1,6 @@
 using Elements.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using BellaRia.Base.Models;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using Elements.Core;
-using BellaRia.Base.Models;
 using System;
 using System.Collections.Generic;
 using System.Net;

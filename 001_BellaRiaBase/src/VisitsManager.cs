@@ -1,4 +1,3 @@
-using BellaRia.Base.Models;
 using System.Threading.Tasks;
 
 namespace BellaRia.Base;

@@ -175,7 +175,9 @@ public class ProxyConfig
         DefaultSystemCache,
         NetworkCache,
         Kerberos,
-        UsernamePassword
+        UsernamePassword,
+        DefaultCredentials = DefaultSystemCache,
+        DefaultNetworkCredentials = NetworkCache,
     }
 }
 public class QUICConfig

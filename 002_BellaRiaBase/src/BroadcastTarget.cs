@@ -7,7 +7,6 @@
  */
 using MessagePack;
 using Newtonsoft.Json;
-using BellaRia.Base.Models.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,5 +5,6 @@ public enum BuildReferenceType
 	Invalid,
 	VersionNumber,
 	ChannelId,
-	LatestInBranch
+	LatestInBranch,
+	Undefined = Invalid,
 }

@@ -8,5 +8,11 @@ public enum BuildType
 	Unity_IL2CPP_Master,
 	HeadlessNetFramework,
 	HeadlessNet,
-	UnitySDK
+	UnitySDK,
+	ServerClient,
+	WorldClient,
+	LocalWorldClient,
+	AppMonitorClient,
+	AppMonitorHeadlessClient,
+	HeadlessClient,
 }

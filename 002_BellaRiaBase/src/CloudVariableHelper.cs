@@ -291,7 +291,7 @@ public static partial class CloudVariableHelper
             return true;
         }
 
-        if (!TryConvertTo(obj, out value))
+        if (!isValid || !TryConvertTo(obj, out value))
         {
             value = default;
             return false;
@@ -299,6 +299,112 @@ public static partial class CloudVariableHelper
 
         return true;
     }
+
+    /// <summary>
+    /// Converts a parsed value to T where no information is lost: the value itself when it already
+    /// is a T; null to a reference type or Nullable; color to colorX; any value to its invariant
+    /// text when T is string; an absolute URI text to Uri; a name (any letter case) or an integral
+    /// number to a defined member when T is an enum; and a number to another number type, where an
+    /// integral target must hold the value exactly (2.0 gives 2, 2.5 fails) and a float, double or
+    /// decimal target takes the nearest value. Everything else fails with result set to default.
+    /// </summary>
+    public static bool TryConvertTo<T>(object value, out T result)
+    {
+        if (value is T direct)
+        {
+            result = direct;
+            return true;
+        }
+
+        result = default;
+        var targetType = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+
+        if (value == null)
+        {
+            return !typeof(T).IsValueType || targetType != typeof(T);
+        }
+
+        if (targetType == typeof(colorX))
+        {
+            if (!TryConvertToColorX(value, out var convertedColor))
+                return false;
+            result = (T)(object)convertedColor;
+            return true;
+        }
+
+        if (targetType == typeof(string))
+        {
+            result = (T)(object)(value is IFormattable formattable
+                ? formattable.ToString(null, CultureInfo.InvariantCulture)
+                : value.ToString());
+            return true;
+        }
+
+        if (targetType == typeof(Uri))
+        {
+            if (value is not string text || !Uri.TryCreate(text, UriKind.Absolute, out var uri))
+                return false;
+            result = (T)(object)uri;
+            return true;
+        }
+
+        if (targetType.IsEnum)
+        {
+            object enumValue;
+            if (value is string name)
+            {
+                if (name.Length == 0 || char.IsDigit(name[0]) || name[0] == '-' || name[0] == '+'
+                    || !Enum.TryParse(targetType, name, true, out enumValue))
+                    return false;
+            }
+            else if (IsIntegralType(value.GetType()))
+            {
+                enumValue = Enum.ToObject(targetType, value);
+            }
+            else
+            {
+                return false;
+            }
+
+            if (!Enum.IsDefined(targetType, enumValue))
+                return false;
+            result = (T)enumValue;
+            return true;
+        }
+
+        var sourceType = value.GetType();
+        var sourceIsNumber = IsIntegralType(sourceType) || IsFloatingType(sourceType);
+        if (!sourceIsNumber || !(IsIntegralType(targetType) || IsFloatingType(targetType)))
+            return false;
+
+        try
+        {
+            var converted = Convert.ChangeType(value, targetType, CultureInfo.InvariantCulture);
+            if (IsIntegralType(targetType))
+            {
+                // Convert rounds a fraction away; going back must give the original value.
+                var back = Convert.ChangeType(converted, sourceType, CultureInfo.InvariantCulture);
+                if (!value.Equals(back))
+                    return false;
+            }
+            result = (T)converted;
+            return true;
+        }
+        catch (Exception e) when (e is OverflowException || e is InvalidCastException)
+        {
+            result = default;
+            return false;
+        }
+    }
+
+    private static bool IsIntegralType(Type type) =>
+        type == typeof(sbyte) || type == typeof(byte) ||
+        type == typeof(short) || type == typeof(ushort) ||
+        type == typeof(int) || type == typeof(uint) ||
+        type == typeof(long) || type == typeof(ulong);
+
+    private static bool IsFloatingType(Type type) =>
+        type == typeof(float) || type == typeof(double) || type == typeof(decimal);
 
     public static bool TryConvertToColorX(object value, out colorX converted)
     {
@@ -347,7 +453,7 @@ public static partial class CloudVariableHelper
     public static bool IsValidValue(string type, string value)
     {
         var parser = GetValueParser(type);
-        return parser != null && parser.Invoke(value).isValid;
+        return parser != null && parser.Invoke(value).success;
     }
 
     public static CloudVariableParser GetValueParser(string type)

@@ -4,5 +4,6 @@ public enum ConfigReferenceType
 {
 	Invalid,
 	ConfigId,
-	ChannelId
+	ChannelId,
+	Undefined = Invalid,
 }

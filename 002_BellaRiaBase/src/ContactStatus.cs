@@ -7,5 +7,6 @@ public enum ContactStatus
 	Requested,
 	Ignored,
 	Blocked,
-	Accepted
+	Accepted,
+	SearchBlocked,
 }

@@ -5,22 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace BellaRia.Base
 {
-	public enum LaunchShoutoutType
-	{
-		TextSmall,
-		TextLarge,
-		Verbal,
-		Sponsor
-	}
-
-	public enum CreditType
-	{
-		Basic,
-		Prominent,
-		Spoken,
-		Sponsor
-	}
-
 	public class ExitMessageEntitlement : Entitlement
 	{
 		public override bool IsLifetime => true;
@@ -81,12 +65,6 @@ namespace BellaRia.Base
 		}
 
 		public override bool SanitizeOrRemove() => true; // we don't need to keep it since we communicate this once it's acquired and then wait until it's consumed
-	}
-
-	public enum BadgeType
-	{
-		Static2D,
-		Model
 	}
 
 	public class BadgeEntitlement : Entitlement

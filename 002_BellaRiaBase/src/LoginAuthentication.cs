@@ -4,7 +4,6 @@
  * login or registration.
  */
 using Newtonsoft.Json;
-using BellaRia.Base.Models.Json;
 using System.Text.Json.Serialization;
 
 namespace BellaRia.Base;

@@ -3,5 +3,6 @@ namespace BellaRia.Base;
 public enum NetworkNodeType
 {
 	LNL_NAT,
-	LNL_Relay
+	LNL_Relay,
+	Universe,
 }

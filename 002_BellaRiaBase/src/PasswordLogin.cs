@@ -3,7 +3,6 @@
  * CryptoHelper.IsValidPassword, so one password can pass for login yet fail for registration.
  */
 using Newtonsoft.Json;
-using BellaRia.Base.Models.Json;
 using System.Text.Json.Serialization;
 using Elements.Core;
 

@@ -7,5 +7,6 @@ public enum SearchSortParameter
 	FirstPublishTime,
 	TotalVisits,
 	Name,
-	Random
+	Random,
+	LastModificationDate = LastUpdateDate,
 }

@@ -5,5 +5,6 @@ public enum SessionLoginType
 	UNKNOWN,
 	Password,
 	Saml2,
-	Migration
+	Migration,
+	SAML2 = Saml2,
 }

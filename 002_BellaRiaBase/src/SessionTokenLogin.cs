@@ -3,7 +3,6 @@
  * is stricter than PasswordLogin's non-empty check, and registration is always refused.
  */
 using Newtonsoft.Json;
-using BellaRia.Base.Models.Json;
 using System.Text.Json.Serialization;
 
 namespace BellaRia.Base;

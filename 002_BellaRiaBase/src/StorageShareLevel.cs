@@ -4,5 +4,6 @@ public enum StorageShareLevel
 {
 	None,
 	Groups,
-	GroupsAndUsers
+	GroupsAndUsers,
+	Share,
 }

@@ -10,6 +10,22 @@ public abstract class SupporterBase : IIdentifiable
     
     [JsonPropertyName("displayName")]
     public string DisplayName { get; set; }
+
+    [Newtonsoft.Json.JsonProperty(PropertyName = "supportSource")]
+    [JsonPropertyName("supportSource")]
+    public string? SupportSource { get; set; } = null;
+
+    [Newtonsoft.Json.JsonProperty(PropertyName = "username")]
+    [JsonPropertyName("username")]
+    public string? Username { get; set; } = null;
+
+    [Newtonsoft.Json.JsonProperty(PropertyName = "iconUrl")]
+    [JsonPropertyName("iconUrl")]
+    public string? IconURL { get; set; } = null;
+
+    [Newtonsoft.Json.JsonProperty(PropertyName = "userId")]
+    [JsonPropertyName("userId")]
+    public string? UserId { get; set; } = null;
 }
 
 public class CreditUser : SupporterBase

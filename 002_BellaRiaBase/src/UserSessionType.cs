@@ -6,5 +6,8 @@ public enum UserSessionType
 	GraphicalClient,
 	ChatClient,
 	Headless,
-	Bot
+	Bot,
+	Out,
+	WebSocket,
+	Offline,
 }

@@ -1,0 +1,26 @@
+/*
+ * Receives the hub's debug callbacks: pongs to our pings and debug text.
+ */
+using Elements.Core;
+
+namespace BellaRia.Base;
+
+public class HubDebugClient : IHubDebugClient
+{
+	public event Action<int> PongReceived;
+
+	public int LastPong { get; private set; } = -1;
+
+	public Task Pong(int index)
+	{
+		LastPong = index;
+		PongReceived?.Invoke(index);
+		return Task.CompletedTask;
+	}
+
+	public Task Debug(string message)
+	{
+		UniLog.Log("Hub debug: " + message);
+		return Task.CompletedTask;
+	}
+}

@@ -1,0 +1,93 @@
+/*
+ * Newtonsoft.Json converter that writes an enum by its name and reads it from a name (any letter
+ * case) or a number. A name or number the enum does not define, an empty string or null reads as
+ * the default value given to the constructor (the enum's zero value when none is given), so data
+ * from a newer service with more members still loads.
+ */
+using Newtonsoft.Json;
+using System;
+
+namespace BellaRia.Base;
+
+public class NewtonDefaultingStringEnumConverter<T> : JsonConverter where T : struct, Enum
+{
+    private readonly T _defaultValue;
+
+    public NewtonDefaultingStringEnumConverter() : this(default)
+    {
+    }
+
+    public NewtonDefaultingStringEnumConverter(T defaultValue)
+    {
+        _defaultValue = defaultValue;
+    }
+
+    public override bool CanConvert(Type objectType)
+    {
+        var type = Nullable.GetUnderlyingType(objectType) ?? objectType;
+        return type == typeof(T);
+    }
+
+    public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
+    {
+        var isNullable = Nullable.GetUnderlyingType(objectType) != null;
+
+        switch (reader.TokenType)
+        {
+            case JsonToken.Null:
+            case JsonToken.Undefined:
+                return isNullable ? null : _defaultValue;
+
+            case JsonToken.String:
+            {
+                var text = reader.Value?.ToString();
+                if (!string.IsNullOrWhiteSpace(text)
+                    && !IsNumeric(text)
+                    && Enum.TryParse(text, true, out T parsed)
+                    && Enum.IsDefined(parsed))
+                {
+                    return parsed;
+                }
+                return _defaultValue;
+            }
+
+            case JsonToken.Integer:
+            {
+                try
+                {
+                    var number = Convert.ToInt64(reader.Value);
+                    var value = (T)Enum.ToObject(typeof(T), number);
+                    return Enum.IsDefined(value) ? value : _defaultValue;
+                }
+                catch (Exception e) when (e is OverflowException || e is InvalidCastException)
+                {
+                    return _defaultValue;
+                }
+            }
+
+            default:
+                // Skip whatever else stands here (an object or array) so the reader stays in step.
+                reader.Skip();
+                return _defaultValue;
+        }
+    }
+
+    public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
+    {
+        if (value == null)
+        {
+            writer.WriteNull();
+            return;
+        }
+
+        var enumValue = (T)value;
+        writer.WriteValue(Enum.IsDefined(enumValue) ? enumValue.ToString() : _defaultValue.ToString());
+    }
+
+    // Enum.TryParse accepts "5" as the member with value 5; names must not be digits here.
+    private static bool IsNumeric(string text)
+    {
+        var trimmed = text.Trim();
+        return trimmed.Length > 0 && (char.IsDigit(trimmed[0]) || trimmed[0] == '-' || trimmed[0] == '+');
+    }
+}
