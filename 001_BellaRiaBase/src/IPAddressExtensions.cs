@@ -12,6 +12,9 @@ public static class IPAddressExtensions
 {
     public static bool IsLinkLocal(this IPAddress ipAddress)
     {
+        if (ipAddress.IsIPv4MappedToIPv6)
+            return IsLinkLocal(ipAddress.MapToIPv4());
+
         if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
             return ipAddress.IsIPv6LinkLocal;
 
