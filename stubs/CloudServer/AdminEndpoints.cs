@@ -1,0 +1,109 @@
+/*
+ * Stand-in of the cloud service: /admin, the stand-in's own control surface for what the real
+ * service learns from outside (payment providers, moderators, operators) and for the mail it would
+ * send. Not part of the client's API; tests and the example use it to set things up.
+ * - PUT|DELETE /admin/publicbans/{userId}
+ * - POST /admin/users/{userId}/funding/{patreon|stripe}   body: PatreonFundingEvent | StripeFundingEvent
+ * - POST /admin/users/{userId}/exitMessages               body: ExitMessage (needs a free slot from
+ *   the user's ExitMessageEntitlements)
+ * - PUT /admin/universes/{universeId}                     body: Universe
+ * - PUT /admin/saml2/providers                            body: SamlIdentityProvider
+ * - GET /admin/outbox[?to=address]                        mails sent (recovery codes, notices)
+ */
+using BellaRia.Base;
+using static CloudServer.Auth;
+
+namespace CloudServer;
+
+public static class AdminEndpoints
+{
+	public static void MapAdminEndpoints(this WebApplication app)
+	{
+		var admin = app.MapGroup("/admin");
+
+		admin.MapPut("/publicbans/{userId}", (HttpContext c, string userId) => Ban(c, userId, true));
+		admin.MapDelete("/publicbans/{userId}", (HttpContext c, string userId) => Ban(c, userId, false));
+
+		admin.MapPost("/users/{userId}/funding/{source}", async (HttpContext c, string userId, string source) =>
+		{
+			FundingEvent? e = source switch
+			{
+				"patreon" => await c.Read<PatreonFundingEvent>(),
+				"stripe" => await c.Read<StripeFundingEvent>(),
+				_ => null,
+			};
+			if (e == null)
+				return Err(400, "Send a patreon or stripe funding event");
+			if (e.EventTimestamp == default)
+				e.EventTimestamp = DateTime.UtcNow;
+			return c.Locked(s =>
+			{
+				if (!s.Accounts.TryGetValue(userId, out var a))
+					return Err(404, "No such user");
+				a.Funding.Add(e);
+				return Results.NoContent();
+			});
+		});
+
+		admin.MapPost("/users/{userId}/exitMessages", async (HttpContext c, string userId) =>
+		{
+			var message = await c.Read<ExitMessage>();
+			if (string.IsNullOrWhiteSpace(message?.Message))
+				return Err(400, "Invalid exit message");
+			return c.Locked(s =>
+			{
+				if (!s.Accounts.TryGetValue(userId, out var a))
+					return Err(404, "No such user");
+				if (a.ExitMessages.Count >= State.Entitlements<ExitMessageEntitlement>(a, lifetime: true).Sum(e => e.MessageCount))
+					return Err(409, "No free exit message slot");
+				message.MessageIndex = a.ExitMessages.Count;
+				message.AddedByUserId ??= userId;
+				a.ExitMessages.Add(message);
+				return Ok(message);
+			});
+		});
+
+		admin.MapPut("/universes/{universeId}", async (HttpContext c, string universeId) =>
+		{
+			var universe = await c.Read<Universe>();
+			if (universe == null || (universe.Id ??= universeId) != universeId)
+				return Err(400, "The universe's id must match the path");
+			return c.Locked(s =>
+			{
+				if (universe.PrimaryGroupId != null && !s.Groups.ContainsKey(universe.PrimaryGroupId))
+					return Err(404, "No such primary group");
+				s.Universes[universeId] = universe;
+				return Ok(universe);
+			});
+		});
+
+		admin.MapPut("/saml2/providers", async (HttpContext c) =>
+		{
+			var provider = await c.Read<SamlIdentityProvider>();
+			if (string.IsNullOrWhiteSpace(provider?.EntityId) || string.IsNullOrWhiteSpace(provider.Name))
+				return Err(400, "A provider needs entityId and name");
+			return c.Locked(s =>
+			{
+				var tied = s.Providers.GetValueOrDefault(provider.EntityId)?.UserId;
+				s.Providers[provider.EntityId] = new ProviderRec { Provider = provider, UserId = tied };
+				return Ok(provider);
+			});
+		});
+
+		admin.MapGet("/outbox", (HttpContext c, string? to) =>
+			c.Locked(s => Ok(s.Outbox.Where(m => to == null || string.Equals(m.To, to, StringComparison.OrdinalIgnoreCase)).ToList())));
+	}
+
+	static IResult Ban(HttpContext c, string userId, bool banned)
+	{
+		var s = c.St();
+		lock (s.Gate)
+		{
+			if (!s.Accounts.ContainsKey(userId))
+				return Err(404, "No such user");
+			if (banned ? !s.PublicBans.Add(userId) : !s.PublicBans.Remove(userId))
+				return Err(409, banned ? "Already banned" : "Not banned");
+			return Results.NoContent();
+		}
+	}
+}

@@ -1,0 +1,80 @@
+/*
+ * Stand-in of the cloud service that BellaRia.Base talks to (the service itself is not ours): a
+ * minimal-API server that keeps everything in memory and listens on loopback only.
+ * Start: dotnet run --project stubs/CloudServer -- --urls http://127.0.0.1:5080
+ * The API answers under /api and at the root alike (ApiEndpoint http://127.0.0.1:5080/api); the
+ * SAML2 pages are http://127.0.0.1:5080/saml2/Login|Logout, the status endpoint is /status.
+ * Options (command line, e.g. --ClientAccessKey=abc, or environment): ClientAccessKey (when set,
+ * every API request must carry it in the SecretClientAccessKey header, and the SAML2 pages only
+ * answer an address that called security/allowip), UserQuotaBytes, GroupQuotaBytes.
+ * Areas: every public static method of this assembly named Add…Services(IServiceCollection) or
+ * Map…Endpoints(WebApplication) is called at start, so a new area is just a new file.
+ */
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+
+namespace CloudServer;
+
+public static class Program
+{
+	public static void Main(string[] args) => Build(args).Run();
+
+	/// <summary>Builds the stand-in with its areas mapped; the caller starts it (tests do so in process).</summary>
+	public static WebApplication Build(string[] args)
+	{
+		var builder = WebApplication.CreateBuilder(args);
+		var urls = builder.Configuration["urls"];
+		if (string.IsNullOrWhiteSpace(urls))
+			builder.WebHost.UseUrls(urls = "http://127.0.0.1:5080");
+		foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		{
+			var host = new Uri(url.Replace("*", "any").Replace("+", "any")).Host;
+			if (host != "localhost" && !(IPAddress.TryParse(host.Trim('[', ']'), out var ip) && IPAddress.IsLoopback(ip)))
+				throw new ArgumentException($"The stand-in listens on loopback only, not on {url}");
+		}
+
+		builder.Logging.AddFilter("Microsoft", LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
+		builder.Services.AddSingleton<State>();
+		builder.Services.ConfigureHttpJsonOptions(o => State.Configure(o.SerializerOptions));
+		var areaMethods = typeof(Program).Assembly.GetTypes()
+			.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
+			.OrderBy(m => m.DeclaringType!.Name).ThenBy(m => m.Name).ToList();
+		foreach (var m in Areas(areaMethods, "Add", "Services", typeof(IServiceCollection)))
+			m.Invoke(null, [builder.Services]);
+
+		var app = builder.Build();
+		var state = app.Services.GetRequiredService<State>();
+		state.ClientAccessKey = app.Configuration["ClientAccessKey"];
+		state.UserQuotaBytes = app.Configuration.GetValue("UserQuotaBytes", state.UserQuotaBytes);
+		state.GroupQuotaBytes = app.Configuration.GetValue("GroupQuotaBytes", state.GroupQuotaBytes);
+
+		app.UsePathBase("/api");
+		app.UseRouting();
+		app.Use(async (ctx, next) =>
+		{
+			var path = ctx.Request.Path.Value ?? "";
+			var browserPage = path.StartsWith("/saml2/Log", StringComparison.OrdinalIgnoreCase);
+			if (!string.IsNullOrEmpty(state.ClientAccessKey) && path != "/status" && !path.StartsWith("/admin"))
+			{
+				var ipAllowed = state.IsIpAllowed(ctx.Connection.RemoteIpAddress);
+				if (browserPage ? !ipAllowed : ctx.Request.Headers["SecretClientAccessKey"] != state.ClientAccessKey)
+				{
+					await Auth.Err(403, browserPage ? "This address is not allowed, call security/allowip first" : "Invalid SecretClientAccessKey").ExecuteAsync(ctx);
+					return;
+				}
+			}
+			var watch = Stopwatch.StartNew();
+			await next(ctx);
+			state.RecordResponse(watch.ElapsedMilliseconds);
+		});
+
+		foreach (var m in Areas(areaMethods, "Map", "Endpoints", typeof(WebApplication)))
+			m.Invoke(null, [app]);
+		app.MapFallback(() => Auth.Err(404, "No such endpoint"));
+		return app;
+	}
+
+	static IEnumerable<MethodInfo> Areas(List<MethodInfo> methods, string prefix, string suffix, Type arg) =>
+		methods.Where(m => m.Name.StartsWith(prefix) && m.Name.EndsWith(suffix) && m.GetParameters() is [var p] && p.ParameterType == arg);
+}
