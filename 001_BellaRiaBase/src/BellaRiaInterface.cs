@@ -51,6 +51,7 @@ public class BellaRiaInterface
 	public ModerationManager Moderation { get; private set; }
 	public VisitsManager Visits { get; private set; }
 	public StatisticsManager Stats { get; private set; }
+	public MigrationManager Migration { get; private set; }
 	public INetworkNodeManager NetworkNodes { get; private set; }
 	public HubDebugClient HubDebug { get; private set; }
 
@@ -87,6 +88,7 @@ public class BellaRiaInterface
 		Moderation = new ModerationManager(this);
 		Visits = new VisitsManager(this);
 		Stats = new StatisticsManager(this, config.ServerStatusEndpoint);
+		Migration = new MigrationManager(this);
 		HubDebug = new HubDebugClient();
 
 		HubClient = new HubClient(this);
@@ -172,6 +174,7 @@ public class BellaRiaInterface
 		Groups.Reset();
 		Storage.Reset();
 		Security.Reset();
+		Migration.Reset();
 	}
 
 	public void CompleteLogout(bool isManual)
