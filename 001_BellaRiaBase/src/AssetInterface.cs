@@ -52,6 +52,7 @@ public abstract class AssetInterface
             // Set download timeout and get the response
             var cts = new CancellationTokenSource(TimeSpan.FromMinutes(30));
             var response = await Api.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+            response.EnsureSuccessStatusCode();
 
             // return the stream
             Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);

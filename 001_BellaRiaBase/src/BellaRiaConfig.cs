@@ -50,6 +50,11 @@ public class BellaRiaConfig
 	[JsonPropertyName("gzip")]
 	public bool GZip { get; set; }
 
+	/// <summary>Where the cloud's assets are stored and served from (tags "cloudflare", "azure").</summary>
+	[JsonProperty("assets")]
+	[JsonPropertyName("assets")]
+	public AssetInterface Assets { get; set; }
+
 	[JsonProperty("networkNodes")]
 	[JsonPropertyName("networkNodes")]
 	public INetworkNodeManager NetworkNodes { get; set; }

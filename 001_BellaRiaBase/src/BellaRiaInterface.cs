@@ -44,8 +44,12 @@ public class BellaRiaInterface
 	public SessionsManager Sessions { get; private set; }
 	public ContactManager Contacts { get; private set; }
 	public UserStatusManager Status { get; private set; }
+	public MessageManager Messages { get; private set; }
 	public GroupsManager Groups { get; private set; }
 	public StorageManager Storage { get; private set; }
+	public RecordsManager Records { get; private set; }
+	public CloudVariableManager Variables { get; private set; }
+	public ProfileManager Profile { get; private set; }
 	public AppsManager Apps { get; private set; }
 	public BadgeManager Badges { get; private set; }
 	public ModerationManager Moderation { get; private set; }
@@ -53,6 +57,7 @@ public class BellaRiaInterface
 	public StatisticsManager Stats { get; private set; }
 	public MigrationManager Migration { get; private set; }
 	public INetworkNodeManager NetworkNodes { get; private set; }
+	public AssetInterface Assets { get; private set; }
 	public HubDebugClient HubDebug { get; private set; }
 
 	public User CurrentUser => Session.CurrentUser;
@@ -81,8 +86,12 @@ public class BellaRiaInterface
 		Sessions = new SessionsManager(this);
 		Contacts = new ContactManager(this, config.ContactPath);
 		Status = new UserStatusManager(this);
+		Messages = new MessageManager(this);
 		Groups = new GroupsManager(this);
 		Storage = new StorageManager(this);
+		Records = new RecordsManager(this);
+		Variables = new CloudVariableManager(this);
+		Profile = new ProfileManager(this);
 		Apps = new AppsManager(this);
 		Badges = new BadgeManager(this);
 		Moderation = new ModerationManager(this);
@@ -94,6 +103,9 @@ public class BellaRiaInterface
 		HubClient = new HubClient(this);
 		HubStatusController = new HubStatusController(this);
 
+		// an asset interface serves one cloud, so each cloud takes its own copy of the config's
+		Assets = config.Assets == null ? null : System.Text.Json.JsonSerializer.Deserialize<AssetInterface>(System.Text.Json.JsonSerializer.Serialize(config.Assets));
+		Assets?.Initialize(this);
 		NetworkNodes = config.NetworkNodes ?? new NetworkNodeManager();
 		NetworkNodes.Initialize(this);
 	}
@@ -121,6 +133,7 @@ public class BellaRiaInterface
 		Status.Update();
 		Stats.Update();
 		NetworkNodes.Update();
+		Variables.Update();
 	}
 
 	public string GetOwnerPath(string ownerId)
@@ -149,15 +162,28 @@ public class BellaRiaInterface
 	{
 		await ConnectToHub("Login of " + CurrentUserID).ConfigureAwait(false);
 		Status.SignIn();
+		await Profile.SignIn().ConfigureAwait(false);
 		await LoadContacts().ConfigureAwait(false);
 	}
 
-	private async Task LoadContacts()
+	/// <summary>
+	/// Loads the contacts from the hub, which then listens on them for us; after a reconnect the changes
+	/// missed meanwhile come in as updates.
+	/// </summary>
+	private async Task LoadContacts(bool reconnected = false)
 	{
 		int requests = 0;
 		await foreach (var contact in HubClient.InitializeContacts(CancellationToken.None).ConfigureAwait(false))
-			Contacts.LoadContact(contact, ref requests);
-		Contacts.FinalizeLoading(requests);
+		{
+			if (reconnected)
+				Contacts.ContactAddedOrUpdated(contact);
+			else
+				Contacts.LoadContact(contact, ref requests);
+		}
+		if (!reconnected)
+			Contacts.FinalizeLoading(requests);
+		// their current statuses are asked for once
+		await HubClient.RequestStatus(null, Status.OnlineStatus == OnlineStatus.Invisible).ConfigureAwait(false);
 	}
 
 	public async Task BeginLogout(bool isManual)
@@ -171,9 +197,12 @@ public class BellaRiaInterface
 	public void ResetModules()
 	{
 		Contacts.Reset();
+		Messages.Reset();
 		Groups.Reset();
 		Storage.Reset();
 		Security.Reset();
+		Profile.Reset();
+		Variables.Reset();
 		Migration.Reset();
 	}
 
@@ -214,6 +243,7 @@ public class BellaRiaInterface
 				.Build();
 
 			RegisterClient<IHubStatusClient>(connection, HubStatusController);
+			RegisterClient<IHubMessagingClient>(connection, Messages);
 			RegisterClient<IHubNetworkingClient>(connection, NetworkNodes as IHubNetworkingClient);
 			RegisterClient<IModerationClient>(connection, Moderation);
 			RegisterClient<IHubDebugClient>(connection, HubDebug);
@@ -222,6 +252,7 @@ public class BellaRiaInterface
 				Contacts.Reconnecting();
 				return Task.CompletedTask;
 			};
+			connection.Reconnected += _ => LoadContacts(reconnected: true);
 
 			HubConnection = connection;
 			await connection.StartAsync().ConfigureAwait(false);

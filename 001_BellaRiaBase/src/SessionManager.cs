@@ -303,7 +303,8 @@ public class SessionManager : BellaRiaModule
 
 	public async Task<CloudResult> ExtendSession(bool updateToken = true, string secretMachineId = null)
 	{
-		var result = await Api.PATCH<UserSession>($"userSessions?updateToken={updateToken}&secretMachineId={Uri.EscapeDataString(secretMachineId)}");
+		// A null machine id (the default) means this machine.
+		var result = await Api.PATCH<UserSession>($"userSessions?updateToken={updateToken}&secretMachineId={Uri.EscapeDataString(secretMachineId ?? Cloud.SecretMachineId)}");
 		if (result.IsOK && result.Entity != null)
 		{
 			_lastTokenRefresh = DateTime.UtcNow;

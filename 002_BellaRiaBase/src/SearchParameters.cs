@@ -1,6 +1,7 @@
 /*
  * A record search: whose records, whether private ones are included, the sort order, an optional
- * date range (MinDate and MaxDate, either may be left open) and how many results to return.
+ * date range (MinDate and MaxDate, either may be left open), how many results to skip (Offset,
+ * for paging) and how many to return.
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -38,6 +39,10 @@ public class SearchParameters
     [JsonProperty(PropertyName = "maxDate", NullValueHandling = NullValueHandling.Ignore)]
     [JsonPropertyName("maxDate")]
     public DateTime? MaxDate { get; set; }
+
+    [JsonProperty(PropertyName = "offset")]
+    [JsonPropertyName("offset")]
+    public int Offset { get; set; }
 
     [JsonProperty(PropertyName = "count")]
     [JsonPropertyName("count")]

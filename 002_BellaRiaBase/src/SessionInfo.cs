@@ -1,5 +1,5 @@
 /*
- * A live session as it is listed and broadcast: its id, universe, parent sessions, the world it
+ * A live session as it is listed and broadcast: its id, name, universe, parent sessions, the world it
  * runs, the users in it and when it was last updated. A session that has not been updated for
  * five minutes counts as expired. LAN data is only present on sessions found on the local network;
  * CopyLAN_Data carries it over to a newer copy that came from the cloud.
@@ -20,6 +20,10 @@ public class SessionInfo
     [JsonProperty(PropertyName = "sessionId")]
     [JsonPropertyName("sessionId")]
     public string SessionId { get; set; }
+
+    [JsonProperty(PropertyName = "name")]
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
 
     [JsonProperty(PropertyName = "universeId")]
     [JsonPropertyName("universeId")]

@@ -10,6 +10,8 @@
  *   users/requestlostpassword, sent to the outbox) sets its password as the new one.
  * - Sessions last 1 day, 30 days with rememberMe; PATCH userSessions extends the caller's session,
  *   or with updateToken=true issues a new one (the old one lives until it is logged out).
+ *   DELETE userSessions/{me} ends the user's sessions, only those of secretMachineId when it is
+ *   not empty, and not the caller's with keepCurrent=true.
  * - SAML2: GET /saml2/Login signs in the user given by the query parameter userId, or else the
  *   account tied to the provider (created on first use, username "saml-…"), and keeps the session
  *   under externalLogins/{loginId} for the client's poll.

@@ -11,6 +11,7 @@
  * - GET /admin/outbox[?to=address]                        mails sent (recovery codes, notices)
  */
 using BellaRia.Base;
+using Microsoft.AspNetCore.SignalR;
 using static CloudServer.Auth;
 
 namespace CloudServer;
@@ -103,6 +104,8 @@ public static class AdminEndpoints
 				return Err(404, "No such user");
 			if (banned ? !s.PublicBans.Add(userId) : !s.PublicBans.Remove(userId))
 				return Err(409, banned ? "Already banned" : "Not banned");
+			if (banned)
+				_ = c.HubClients().All.SendAsync("UserPublicBanned", userId); // the notice of jobs.md B5
 			return Results.NoContent();
 		}
 	}

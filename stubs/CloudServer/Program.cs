@@ -5,7 +5,8 @@
  * The API answers under /api and at the root alike (ApiEndpoint http://127.0.0.1:5080/api); the
  * SAML2 pages are http://127.0.0.1:5080/saml2/Login|Logout, the status endpoint is /status.
  * Options (command line, e.g. --ClientAccessKey=abc, or environment): ClientAccessKey (when set,
- * every API request must carry it in the SecretClientAccessKey header, and the SAML2 pages only
+ * every API request (not the asset downloads under /db/ and /thumbnails/, which stand for the CDN)
+ * must carry it in the SecretClientAccessKey header, and the SAML2 pages only
  * answer an address that called security/allowip), UserQuotaBytes, GroupQuotaBytes.
  * Areas: every public static method of this assembly named Add…Services(IServiceCollection) or
  * Map…Endpoints(WebApplication) is called at start, so a new area is just a new file.
@@ -55,7 +56,7 @@ public static class Program
 		{
 			var path = ctx.Request.Path.Value ?? "";
 			var browserPage = path.StartsWith("/saml2/Log", StringComparison.OrdinalIgnoreCase);
-			if (!string.IsNullOrEmpty(state.ClientAccessKey) && path != "/status" && !path.StartsWith("/admin"))
+			if (!string.IsNullOrEmpty(state.ClientAccessKey) && path != "/status" && !path.StartsWith("/admin") && !path.StartsWith("/db/") && !path.StartsWith("/thumbnails/"))
 			{
 				var ipAllowed = state.IsIpAllowed(ctx.Connection.RemoteIpAddress);
 				if (browserPage ? !ipAllowed : ctx.Request.Headers["SecretClientAccessKey"] != state.ClientAccessKey)

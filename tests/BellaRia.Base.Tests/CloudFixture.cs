@@ -33,6 +33,7 @@ public sealed class CloudFixture : IAsyncLifetime
 		SignalREndpoint = BaseUrl + "/hub",
 		Saml2Endpoint = BaseUrl + "/saml2/",
 		ServerStatusEndpoint = BaseUrl + "/status",
+		Assets = new CloudflareAssetInterface { AssetsEndpoint = BaseUrl + "/db/", ThumbnailsEndpoint = BaseUrl + "/thumbnails/" },
 	};
 
 	public BellaRiaInterface NewCloud(BellaRiaConfig config = null) =>
