@@ -32,7 +32,7 @@ public class AccountTransferController
   public bool ContactsCompleted { get; set; }
 
   public bool UserOwnedCompleted { get; set; }
-  public HashSet<string> GroupsCompleted { get; set; }
+  public HashSet<string> GroupsCompleted { get; set; } = new HashSet<string>();
 
   public AccountTransferController(IAccountDataStore source, IAccountDataStore target, string migrationId, AccountMigrationConfig config)
   {

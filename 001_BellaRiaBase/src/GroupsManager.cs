@@ -104,13 +104,13 @@ namespace BellaRia.Base
             }
         }
 
-        private void SetMemberships(IEnumerable<Membership> memberships)
+        private Task SetMemberships(IEnumerable<Membership> memberships)
         {
             lock (_groupsLock)
             {
                 _groupMemberships.Clear();
                 _groupMemberships.AddRange(memberships);
-                RunMembershipsUpdated();
+                return RunMembershipsUpdated();
             }
         }
 
@@ -189,7 +189,7 @@ namespace BellaRia.Base
             var result = await GetUserGroupMemeberships();
             if (result.IsOK)
             {
-                SetMemberships(result.Entity);
+                await SetMemberships(result.Entity).ConfigureAwait(false);
             }
             return result;
         }

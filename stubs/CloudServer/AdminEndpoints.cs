@@ -2,6 +2,9 @@
  * Stand-in of the cloud service: /admin, the stand-in's own control surface for what the real
  * service learns from outside (payment providers, moderators, operators) and for the mail it would
  * send. Not part of the client's API; tests and the example use it to set things up.
+ * - PUT /admin/users/{userId}                             body: {username, email, password}: an account
+ *   brought over from another deployment of the service, under the id it had there (what the
+ *   service's own migration does before a client copies the user's data, jobs.md N2)
  * - PUT|DELETE /admin/publicbans/{userId}
  * - POST /admin/users/{userId}/funding/{patreon|stripe}   body: PatreonFundingEvent | StripeFundingEvent
  * - POST /admin/users/{userId}/exitMessages               body: ExitMessage (needs a free slot from
@@ -16,11 +19,29 @@ using static CloudServer.Auth;
 
 namespace CloudServer;
 
+public sealed record BroughtAccount(string? Username, string? Email, string? Password);
+
 public static class AdminEndpoints
 {
 	public static void MapAdminEndpoints(this WebApplication app)
 	{
 		var admin = app.MapGroup("/admin");
+
+		admin.MapPut("/users/{userId}", async (HttpContext c, string userId) =>
+		{
+			var req = await c.Read<BroughtAccount>();
+			if (IdUtil.GetOwnerType(userId) != OwnerType.User || string.IsNullOrWhiteSpace(req?.Username) || req.Password == null)
+				return Err(400, "Send a username and password for a user id");
+			return c.Locked(s =>
+			{
+				if (s.Accounts.ContainsKey(userId) || s.FindByName(req.Username) != null || s.FindByEmail(req.Email) != null)
+					return Err(409, "The id, username or email is taken");
+				var a = new Account { Id = userId, Username = req.Username, Email = req.Email ?? "" };
+				State.SetPassword(a, req.Password);
+				s.Accounts[userId] = a;
+				return Results.NoContent();
+			});
+		});
 
 		admin.MapPut("/publicbans/{userId}", (HttpContext c, string userId) => Ban(c, userId, true));
 		admin.MapDelete("/publicbans/{userId}", (HttpContext c, string userId) => Ban(c, userId, false));

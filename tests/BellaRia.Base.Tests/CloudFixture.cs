@@ -23,7 +23,9 @@ public sealed class CloudFixture : IAsyncLifetime
 
 	public async Task DisposeAsync()
 	{
-		await Server.StopAsync();
+		// Hub connections of clients still signed in would hold a graceful stop for 30 seconds.
+		using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+			await Server.StopAsync(stop.Token);
 		await Server.DisposeAsync();
 	}
 
