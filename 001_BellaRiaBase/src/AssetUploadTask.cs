@@ -65,11 +65,6 @@ namespace BellaRia.Base
 
         private void Initialize(BellaRiaInterface cloud, string ownerId, string signature, string? variant, IProgressIndicator? progress, long totalBytes, int retries)
         {
-            if (Cloud != null)
-            {
-                throw new InvalidOperationException("The upload task has already been initialized");
-            }
-
             Cloud = cloud;
             OwnerId = ownerId;
             Signature = signature;

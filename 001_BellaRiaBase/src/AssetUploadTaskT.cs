@@ -52,11 +52,6 @@ namespace BellaRia.Base
 
         public override async Task<CloudResult<AssetUploadData>> RunUpload(CancellationToken cancellationToken = default)
         {
-            if (Cloud == null)
-            {
-                throw new InvalidOperationException("The upload task is not initialized");
-            }
-
             if (TotalBytes < 0)
             {
                 // the size of a URL source is what the URL reports

@@ -2,7 +2,6 @@
  * The JSON config of one cloud: where its API and hub are, how to reach them (proxy, gzip, client
  * access key), and what the managers are built with.
  */
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Newtonsoft.Json;
 

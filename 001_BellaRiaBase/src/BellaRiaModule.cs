@@ -14,7 +14,7 @@ public abstract class BellaRiaModule
 
 	public User CurrentUser => Cloud.Session.CurrentUser;
 
-	public string CurrentUserID => Cloud.Session.CurrentUserID;
+	public string CurrentUserID => CurrentUser?.Id;
 
 	protected bool IsUserSignedIn => CurrentUser != null;
 

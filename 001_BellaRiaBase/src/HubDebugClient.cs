@@ -7,14 +7,11 @@ namespace BellaRia.Base;
 
 public class HubDebugClient : IHubDebugClient
 {
-	public event Action<int> PongReceived;
-
 	public int LastPong { get; private set; } = -1;
 
 	public Task Pong(int index)
 	{
 		LastPong = index;
-		PongReceived?.Invoke(index);
 		return Task.CompletedTask;
 	}
 

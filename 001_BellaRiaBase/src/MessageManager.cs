@@ -13,7 +13,6 @@ public class MessageManager : BellaRiaModule, IHubMessagingClient
 	private readonly object _lock = new();
 
 	public event Action<Message> OnMessageReceived;
-	public event Action<Message> OnMessageSent;
 	public event Action<ReadMessageBatch> OnMessagesRead;
 
 	public MessageManager(BellaRiaInterface cloud) : base(cloud)
@@ -110,8 +109,7 @@ public class MessageManager : BellaRiaModule, IHubMessagingClient
 	public Task MessageSent(Message message)
 	{
 		message.SendStatus = SendStatus.Sent;
-		message = Hold(message);
-		OnMessageSent?.Invoke(message);
+		Hold(message);
 		return Task.CompletedTask;
 	}
 

@@ -40,8 +40,6 @@ public class SessionManager : BellaRiaModule
 		}
 	}
 
-	public new string CurrentUserID => CurrentUser?.Id;
-
 	public string CurrentUsername => CurrentUser?.Username;
 
 	public UserSession CurrentSession

@@ -29,17 +29,7 @@ public class JsonDefaultingStringEnumConverter<T> : JsonConverter<T> where T : s
         switch (reader.TokenType)
         {
             case JsonTokenType.String:
-            {
-                var text = reader.GetString();
-                if (!string.IsNullOrWhiteSpace(text)
-                    && !IsNumeric(text)
-                    && Enum.TryParse(text, true, out T parsed)
-                    && Enum.IsDefined(parsed))
-                {
-                    return parsed;
-                }
-                return _defaultValue;
-            }
+                return TryParseName(reader.GetString(), out var parsed) ? parsed : _defaultValue;
 
             case JsonTokenType.Number:
             {
@@ -64,10 +54,17 @@ public class JsonDefaultingStringEnumConverter<T> : JsonConverter<T> where T : s
         writer.WriteStringValue(Enum.IsDefined(value) ? value.ToString() : _defaultValue.ToString());
     }
 
-    // Enum.TryParse accepts "5" as the member with value 5; names must not be digits here.
-    private static bool IsNumeric(string text)
+    /// <summary>
+    /// A defined member's name, in any letter case. Enum.TryParse also takes "5" as the member with
+    /// value 5; a name must not be digits here.
+    /// </summary>
+    internal static bool TryParseName(string? text, out T value)
     {
-        var trimmed = text.Trim();
-        return trimmed.Length > 0 && (char.IsDigit(trimmed[0]) || trimmed[0] == '-' || trimmed[0] == '+');
+        value = default;
+        var trimmed = text?.Trim();
+        return !string.IsNullOrEmpty(trimmed)
+            && !char.IsDigit(trimmed[0]) && trimmed[0] != '-' && trimmed[0] != '+'
+            && Enum.TryParse(trimmed, true, out value)
+            && Enum.IsDefined(value);
     }
 }

@@ -39,17 +39,7 @@ public class NewtonDefaultingStringEnumConverter<T> : JsonConverter where T : st
                 return isNullable ? null : _defaultValue;
 
             case JsonToken.String:
-            {
-                var text = reader.Value?.ToString();
-                if (!string.IsNullOrWhiteSpace(text)
-                    && !IsNumeric(text)
-                    && Enum.TryParse(text, true, out T parsed)
-                    && Enum.IsDefined(parsed))
-                {
-                    return parsed;
-                }
-                return _defaultValue;
-            }
+                return JsonDefaultingStringEnumConverter<T>.TryParseName(reader.Value?.ToString(), out var parsed) ? parsed : _defaultValue;
 
             case JsonToken.Integer:
             {
@@ -82,12 +72,5 @@ public class NewtonDefaultingStringEnumConverter<T> : JsonConverter where T : st
 
         var enumValue = (T)value;
         writer.WriteValue(Enum.IsDefined(enumValue) ? enumValue.ToString() : _defaultValue.ToString());
-    }
-
-    // Enum.TryParse accepts "5" as the member with value 5; names must not be digits here.
-    private static bool IsNumeric(string text)
-    {
-        var trimmed = text.Trim();
-        return trimmed.Length > 0 && (char.IsDigit(trimmed[0]) || trimmed[0] == '-' || trimmed[0] == '+');
     }
 }

@@ -150,9 +150,6 @@ public class UserStatus
 
     public SessionInfo MatchSessionInfo(IEnumerable<SessionInfo> infos, UserSessionMetadata metadata)
     {
-        if (metadata?.SessionHash == null)
-            return null;
-
         foreach (var info in infos)
         {
             if (IsMatchingSession(info, metadata))

@@ -5,16 +5,17 @@
  * - PUT /admin/users/{userId}                             body: {username, email, password}: an account
  *   brought over from another deployment of the service, under the id it had there (what the
  *   service's own migration does before a client copies the user's data, jobs.md N2)
- * - PUT|DELETE /admin/publicbans/{userId}
- * - POST /admin/users/{userId}/funding/{patreon|stripe}   body: PatreonFundingEvent | StripeFundingEvent
+ * - PUT /admin/publicbans/{userId}
+ * - POST /admin/users/{userId}/funding/patreon            body: PatreonFundingEvent
  * - POST /admin/users/{userId}/exitMessages               body: ExitMessage (needs a free slot from
  *   the user's ExitMessageEntitlements)
  * - PUT /admin/universes/{universeId}                     body: Universe
  * - PUT /admin/saml2/providers                            body: SamlIdentityProvider
  * - GET /admin/outbox[?to=address]                        mails sent (recovery codes, notices)
+ * - PUT /admin/vardefs, /admin/mutebans/{userId}, /admin/spectatorbans/{userId}: in
+ *   VariablesEndpoints.cs and HubEndpoints.cs
  */
 using BellaRia.Base;
-using Microsoft.AspNetCore.SignalR;
 using static CloudServer.Auth;
 
 namespace CloudServer;
@@ -43,19 +44,22 @@ public static class AdminEndpoints
 			});
 		});
 
-		admin.MapPut("/publicbans/{userId}", (HttpContext c, string userId) => Ban(c, userId, true));
-		admin.MapDelete("/publicbans/{userId}", (HttpContext c, string userId) => Ban(c, userId, false));
-
-		admin.MapPost("/users/{userId}/funding/{source}", async (HttpContext c, string userId, string source) =>
+		admin.MapPut("/publicbans/{userId}", (HttpContext c, string userId) =>
 		{
-			FundingEvent? e = source switch
+			var s = c.St();
+			lock (s.Gate)
 			{
-				"patreon" => await c.Read<PatreonFundingEvent>(),
-				"stripe" => await c.Read<StripeFundingEvent>(),
-				_ => null,
-			};
+				if (s.Accounts.ContainsKey(userId))
+					s.PublicBans.Add(userId);
+			}
+			return c.Notice("UserPublicBanned", userId); // 404 for an unknown user; the notice of jobs.md B5
+		});
+
+		admin.MapPost("/users/{userId}/funding/patreon", async (HttpContext c, string userId) =>
+		{
+			var e = await c.Read<PatreonFundingEvent>();
 			if (e == null)
-				return Err(400, "Send a patreon or stripe funding event");
+				return Err(400, "Send a patreon funding event");
 			if (e.EventTimestamp == default)
 				e.EventTimestamp = DateTime.UtcNow;
 			return c.Locked(s =>
@@ -114,20 +118,5 @@ public static class AdminEndpoints
 
 		admin.MapGet("/outbox", (HttpContext c, string? to) =>
 			c.Locked(s => Ok(s.Outbox.Where(m => to == null || string.Equals(m.To, to, StringComparison.OrdinalIgnoreCase)).ToList())));
-	}
-
-	static IResult Ban(HttpContext c, string userId, bool banned)
-	{
-		var s = c.St();
-		lock (s.Gate)
-		{
-			if (!s.Accounts.ContainsKey(userId))
-				return Err(404, "No such user");
-			if (banned ? !s.PublicBans.Add(userId) : !s.PublicBans.Remove(userId))
-				return Err(409, banned ? "Already banned" : "Not banned");
-			if (banned)
-				_ = c.HubClients().All.SendAsync("UserPublicBanned", userId); // the notice of jobs.md B5
-			return Results.NoContent();
-		}
 	}
 }

@@ -2,8 +2,8 @@
  * Stand-in of the cloud service: assets (jobs.md I1–I4, rows 65–80) and the storage that serves them.
  * - Upload, for an owner under users/ or groups/ that the caller is (or is a member of):
  *   POST {owner}/assets/{signature}/upload?size=N starts an upload of N bytes (403 "Out of space"
- *   past the owner's quota) and answers its AssetUploadData: chunks of AssetChunkBytes (option,
- *   64 KiB), the upload key and the chunk endpoint assetUploads/{id}. PUT there with Upload-Key and
+ *   past the owner's quota) and answers its AssetUploadData: chunks of 64 KiB (more
+ *   when that makes over 10,000), the upload key and the chunk endpoint assetUploads/{id}. PUT there with Upload-Key and
  *   Part-Number (1-based) and the part's exact bytes, or none with From-URL and Range (a loopback URL
  *   the stand-in fetches the range from), answers {"etag"}. PATCH {owner}/assets/{signature}/upload/{id}
  *   with the chunks [{index, key = etag}] in ascending order puts the parts together and stores
@@ -33,7 +33,7 @@ namespace CloudServer;
 
 public static class AssetEndpoints
 {
-	public const int MaxUploadConcurrency = 4;
+	public const int MaxUploadConcurrency = 4, ChunkBytes = 64 * 1024;
 	public const string ComputationQueue = "assetComputations", PoisonQueue = "assetComputations-poison";
 	static readonly TimeSpan Visibility = TimeSpan.FromMinutes(5);
 	const int MaxDequeues = 5;
@@ -54,7 +54,6 @@ public static class AssetEndpoints
 	public static void MapAssetEndpoints(this WebApplication app)
 	{
 		var state = app.Services.GetRequiredService<State>();
-		state.AssetChunkBytes = app.Configuration.GetValue("AssetChunkBytes", state.AssetChunkBytes);
 
 		foreach (var owners in new[] { "users", "groups" })
 		{
@@ -64,7 +63,7 @@ public static class AssetEndpoints
 				var storage = s.AssetOwnerStorage(ownerId);
 				if (storage == null)
 					return Err(404, "No such owner");
-				if (!s.UploadsFor(me, ownerId))
+				if (!s.ActsFor(me, ownerId))
 					return Err(403, "Only the owner uploads its assets");
 				var parts = signature.Split('&', 2);
 				if (parts[0].Length != 64 || !parts[0].All(char.IsAsciiHexDigit) || parts is [_, ""])
@@ -74,7 +73,7 @@ public static class AssetEndpoints
 				var held = s.StoredAssets.TryGetValue(signature, out var stored) && stored.Owners.Contains(ownerId);
 				if (!held && storage.UsedBytes + size > storage.QuotaBytes)
 					return Err(403, $"Out of space: {storage.UsedBytes} of {storage.QuotaBytes} bytes used, the asset has {size}");
-				var chunkSize = (int)Math.Max(s.AssetChunkBytes, (size.Value + 9_999) / 10_000);
+				var chunkSize = (int)Math.Max(ChunkBytes, (size.Value + 9_999) / 10_000);
 				var id = State.NewToken(8);
 				var upload = new AssetUpload
 				{
@@ -113,7 +112,7 @@ public static class AssetEndpoints
 
 			app.MapGet($"/{owners}/{{ownerId}}/assets/{{hash}}", (HttpContext c, string ownerId, string hash) => c.Locked(s =>
 			{
-				if (!s.UploadsFor(c.Me().Id, ownerId))
+				if (!s.ActsFor(c.Me().Id, ownerId))
 					return Err(403, "Only the owner reads its assets");
 				return s.StoredAssets.TryGetValue(hash, out var a) && a.Owners.Contains(ownerId) ? Ok(new AssetInfo { Bytes = a.Bytes.LongLength }) : Err(404, "The owner holds no such asset");
 			})).NeedsUser();
@@ -283,7 +282,7 @@ public static class AssetEndpoints
 	}
 
 	static AssetUpload? OwnUpload(State s, HttpContext c, string ownerId, string signature, string id) =>
-		s.AssetUploads.TryGetValue(id, out var u) && u.OwnerId == ownerId && u.Signature == signature.ToLowerInvariant() && s.UploadsFor(c.Me().Id, ownerId) ? u : null;
+		s.AssetUploads.TryGetValue(id, out var u) && u.OwnerId == ownerId && u.Signature == signature.ToLowerInvariant() && s.ActsFor(c.Me().Id, ownerId) ? u : null;
 
 	/// <summary>The message of that id, while it is held (invisible) with that pop receipt.</summary>
 	static QueuedComputation? Held(State s, string? id, string? popReceipt) =>

@@ -61,9 +61,6 @@ public sealed class QueuedComputation
 
 public sealed partial class State
 {
-	/// <summary>Size of an upload's chunks (an upload of more than 10,000 chunks gets bigger ones).</summary>
-	public int AssetChunkBytes = 64 * 1024;
-
 	public readonly Dictionary<string, StoredAsset> StoredAssets = new(StringComparer.OrdinalIgnoreCase);
 	public readonly Dictionary<string, AssetUpload> AssetUploads = [];
 	/// <summary>(hash, kind such as BitmapMetadata) → the metadata as it was stored.</summary>
@@ -72,14 +69,6 @@ public sealed partial class State
 	public readonly HashSet<string> PendingVariants = new(StringComparer.OrdinalIgnoreCase);
 	public readonly List<QueuedComputation> AssetComputations = [];
 	public readonly Dictionary<string, (byte[] Bytes, string ContentType)> Thumbnails = [];
-
-	/// <summary>Whether the user may upload for (and read the assets of) the owner.</summary>
-	public bool UploadsFor(string userId, string ownerId) => IdUtil.GetOwnerType(ownerId) switch
-	{
-		OwnerType.User => userId == ownerId,
-		OwnerType.Group => Groups.TryGetValue(ownerId, out var g) && g.Members.ContainsKey(userId),
-		_ => false,
-	};
 
 	/// <summary>The owner's storage, or null when there is no such owner.</summary>
 	public Storage? AssetOwnerStorage(string ownerId) =>

@@ -28,9 +28,7 @@ namespace CloudServer;
 
 public static class HubEndpoints
 {
-	public static void AddHubServices(IServiceCollection services) => services.AddSignalR().AddMessagePackProtocol();
-
-	public static void MapHubEndpoints(WebApplication app)
+	public static void MapHubEndpoints(this WebApplication app)
 	{
 		app.MapHub<CloudHub>("/hub");
 		app.MapPut("/admin/mutebans/{userId}", (HttpContext c, string userId) => c.Notice("UserMuteBanned", userId));

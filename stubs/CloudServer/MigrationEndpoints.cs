@@ -16,7 +16,7 @@ public sealed partial class State
 
 public static class MigrationEndpoints
 {
-	public static void MapMigrationEndpoints(WebApplication app)
+	public static void MapMigrationEndpoints(this WebApplication app)
 	{
 		app.MapPost("/users/{userId}/migrations", async (HttpContext c, string userId, bool? migrateFavorites, bool? overwriteFavorites) =>
 		{

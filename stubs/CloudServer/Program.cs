@@ -4,16 +4,13 @@
  * Start: dotnet run --project stubs/CloudServer -- --urls http://127.0.0.1:5080
  * The API answers under /api and at the root alike (ApiEndpoint http://127.0.0.1:5080/api); the
  * SAML2 pages are http://127.0.0.1:5080/saml2/Login|Logout, the status endpoint is /status.
- * Options (command line, e.g. --ClientAccessKey=abc, or environment): ClientAccessKey (when set,
- * every API request (not the asset downloads under /db/ and /thumbnails/, which stand for the CDN)
- * must carry it in the SecretClientAccessKey header, and the SAML2 pages only
- * answer an address that called security/allowip), UserQuotaBytes, GroupQuotaBytes.
- * Areas: every public static method of this assembly named Add…Services(IServiceCollection) or
- * Map…Endpoints(WebApplication) is called at start, so a new area is just a new file.
+ * Option (command line --ClientAccessKey=abc, or environment): ClientAccessKey; when set, every
+ * API request (not the asset downloads under /db/ and /thumbnails/, which stand for the CDN) must
+ * carry it in the SecretClientAccessKey header, and the SAML2 pages only answer an address that
+ * called security/allowip.
  */
 using System.Diagnostics;
 using System.Net;
-using System.Reflection;
 
 namespace CloudServer;
 
@@ -38,17 +35,11 @@ public static class Program
 		builder.Logging.AddFilter("Microsoft", LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
 		builder.Services.AddSingleton<State>();
 		builder.Services.ConfigureHttpJsonOptions(o => State.Configure(o.SerializerOptions));
-		var areaMethods = typeof(Program).Assembly.GetTypes()
-			.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
-			.OrderBy(m => m.DeclaringType!.Name).ThenBy(m => m.Name).ToList();
-		foreach (var m in Areas(areaMethods, "Add", "Services", typeof(IServiceCollection)))
-			m.Invoke(null, [builder.Services]);
+		builder.Services.AddSignalR().AddMessagePackProtocol();
 
 		var app = builder.Build();
 		var state = app.Services.GetRequiredService<State>();
 		state.ClientAccessKey = app.Configuration["ClientAccessKey"];
-		state.UserQuotaBytes = app.Configuration.GetValue("UserQuotaBytes", state.UserQuotaBytes);
-		state.GroupQuotaBytes = app.Configuration.GetValue("GroupQuotaBytes", state.GroupQuotaBytes);
 
 		app.UsePathBase("/api");
 		app.UseRouting();
@@ -70,12 +61,22 @@ public static class Program
 			state.RecordResponse(watch.ElapsedMilliseconds);
 		});
 
-		foreach (var m in Areas(areaMethods, "Map", "Endpoints", typeof(WebApplication)))
-			m.Invoke(null, [app]);
+		app.MapAccountEndpoints();
+		app.MapAdminEndpoints();
+		app.MapAssetEndpoints();
+		app.MapContactsEndpoints();
+		app.MapGroupsEndpoints();
+		app.MapHubEndpoints();
+		app.MapMessagesEndpoints();
+		app.MapMigrationEndpoints();
+		app.MapNetworkNodesEndpoints();
+		app.MapRecordsEndpoints();
+		app.MapSecurityEndpoints();
+		app.MapSessionsEndpoints();
+		app.MapStatsEndpoints();
+		app.MapUsersEndpoints();
+		app.MapVariablesEndpoints();
 		app.MapFallback(() => Auth.Err(404, "No such endpoint"));
 		return app;
 	}
-
-	static IEnumerable<MethodInfo> Areas(List<MethodInfo> methods, string prefix, string suffix, Type arg) =>
-		methods.Where(m => m.Name.StartsWith(prefix) && m.Name.EndsWith(suffix) && m.GetParameters() is [var p] && p.ParameterType == arg);
 }

@@ -116,13 +116,7 @@ public static class StatsEndpoints
 			var me = c.Me().Id;
 			lock (s.Gate)
 			{
-				var mine = IdUtil.GetOwnerType(ownerId) switch
-				{
-					OwnerType.User => ownerId == me,
-					OwnerType.Group => s.Groups.TryGetValue(ownerId, out var g) && g.Group.AdminUserId == me,
-					_ => false,
-				};
-				if (!mine)
+				if (!s.ActsFor(me, ownerId, admin: true))
 					return Err(403, "Only the owner (or the group's admin) updates a badge");
 				s.Badges[(ownerId, badgeId)] = badge;
 				return Ok(badge);

@@ -34,9 +34,7 @@ public class MigrationTests
 		Assert.Equal(task.TaskId, Assert.Single((await cloud.Migration.GetMigrations()).Entity).TaskId);
 
 		cloud.Migration.ForceMigrationTaskUpdate();
-		var deadline = DateTime.UtcNow.AddSeconds(10);
-		while (cloud.Migration.TryGetMigrationTask(task.TaskId) == null && DateTime.UtcNow < deadline)
-			await Task.Delay(50);
+		Assert.True(await CloudAdmin.Eventually(() => cloud.Migration.TryGetMigrationTask(task.TaskId) != null));
 		Assert.Equal(task.TaskId, Assert.Single(cloud.Migration.MigrationTasks).TaskId);
 	}
 

@@ -63,20 +63,21 @@ public class NetworkTests
 		await Hub.Until(() => cloud.HubDebug.LastPong == 42);
 	}
 
+	// B5: a ban is checked over REST; the hub tells every client of public, mute and spectator bans
 	[Fact]
-	public async Task ModerationNoticesReachModerationManager()
+	public async Task BansAreCheckedAndNoticed()
 	{
 		var watcher = await fixture.NewUser();
 		var banned = await fixture.NewUser();
+		var id = banned.CurrentUserID;
+		Assert.False((await watcher.Moderation.IsPublicBanned(id)).Entity);
 		var notices = new List<string>();
 		watcher.Moderation.OnUserPublicBanned += id => notices.Add("public " + id);
 		watcher.Moderation.OnUserMuted += id => notices.Add("mute " + id);
 		watcher.Moderation.OnUserSpectatorBanned += id => notices.Add("spectator " + id);
-		using var http = new HttpClient();
 		foreach (var kind in new[] { "publicbans", "mutebans", "spectatorbans" })
-			Assert.True((await http.PutAsync($"{fixture.BaseUrl}/admin/{kind}/{banned.CurrentUserID}", null)).IsSuccessStatusCode);
+			await fixture.Admin(HttpMethod.Put, $"{kind}/{id}");
 		await Hub.Until(() => notices.Count == 3);
-		var id = banned.CurrentUserID;
 		Assert.Equal(new[] { "mute " + id, "public " + id, "spectator " + id }, notices.Order());
 		Assert.True((await watcher.Moderation.IsPublicBanned(id)).Entity);
 	}

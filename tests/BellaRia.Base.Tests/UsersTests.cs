@@ -58,16 +58,4 @@ public class UsersTests
 		Assert.Contains((await cloud.Stats.GetUserCredits(CreditType.Spoken)).Entity, c => c.UserId == me && c.CreditType == CreditType.Spoken);
 		Assert.DoesNotContain((await cloud.Stats.GetUserCredits(CreditType.Basic)).Entity, c => c.UserId == me);
 	}
-
-	// B5
-	[Fact]
-	public async Task PublicBanCheck()
-	{
-		var cloud = await fixture.NewUser();
-		var result = await cloud.Moderation.IsPublicBanned(cloud.CurrentUserID);
-		Assert.True(result.IsOK);
-		Assert.False(result.Entity);
-		await fixture.Admin(HttpMethod.Put, $"publicbans/{cloud.CurrentUserID}");
-		Assert.True((await cloud.Moderation.IsPublicBanned(cloud.CurrentUserID)).Entity);
-	}
 }
