@@ -235,6 +235,8 @@ public class BellaRiaInterface
 				{
 					if (authorization != null)
 						options.Headers["Authorization"] = authorization;
+					if (!string.IsNullOrEmpty(Config.SecretClientAccessKey))
+						options.Headers["SecretClientAccessKey"] = Config.SecretClientAccessKey;
 					if (Proxy != null)
 						options.Proxy = Proxy;
 				})

@@ -8,7 +8,7 @@
  * - POST vars/read (body List<VariableReadRequest>, at most 32) and POST vars/write (body
  *   List<CloudVariable>): the readable and the stored ones; the others are left out.
  * - PUT /admin/vardefs (body CloudVariableDefinition): defines a variable for a group the stand-in
- *   does not keep, such as the platform's favourites (tests and the example set them up).
+ *   does not keep, such as the platform's favourites (the tests or an operator set them up).
  * A path is "{definition owner}.{subpath}"; reads and writes are checked against the definition's
  * permissions and a write against its type (CloudVariableHelper); every call needs a session.
  */

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.SignalR.Client;
 using OtpNet;
 using Xunit;
 
@@ -80,6 +81,7 @@ public class SecurityTests
 		var baseUrl = server.Urls.First().TrimEnd('/');
 		var config = fixture.Config();
 		config.ApiEndpoint = baseUrl;
+		config.SignalREndpoint = baseUrl + "/hub";
 		var page = $"{baseUrl}/saml2/Login?samlEntityId=urn:standin:idp&loginId={Guid.NewGuid():N}";
 		using var browser = new HttpClient();
 
@@ -90,6 +92,13 @@ public class SecurityTests
 		Assert.Equal(HttpStatusCode.Forbidden, (await browser.GetAsync(page)).StatusCode);
 		await cloud.Security.EnsureIPAllowed();
 		Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync(page)).StatusCode);
-		await server.StopAsync();
+
+		var name = CloudFixture.NewName();
+		Assert.True((await cloud.Users.Register(name, name + "@example.com", CloudFixture.Password, new DateTimeOffset(1990, 1, 1, 0, 0, 0, TimeSpan.Zero))).IsOK);
+		Assert.True((await cloud.Session.Login(name, new PasswordLogin(CloudFixture.Password), cloud.SecretMachineId, false, null)).IsOK);
+		Assert.Equal(HubConnectionState.Connected, cloud.HubConnection.State);
+		await cloud.Session.Logout(true);
+		using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+			await server.StopAsync(stop.Token);
 	}
 }
