@@ -122,6 +122,7 @@ public class AccountTransferController
       if (this.config.MigrateContacts && !this.ContactsCompleted)
       {
         await TransferContacts(cancellationToken).ConfigureAwait(false);
+        if (cancellationToken.IsCancellationRequested) return false;
         this.ContactsCompleted = true;
       }
 
@@ -130,6 +131,7 @@ public class AccountTransferController
       if (this.UserOwnedCompleted == false)
       {
         await this.TransferOwned(this.source.UserId, this.Status.UserRecordsStatus, this.Status.UserVariablesStatus, this.config.RecordsToMigrate, this.config.VariablesToMigrate, cancellationToken).ConfigureAwait(false);
+        if (cancellationToken.IsCancellationRequested) return false;
         this.UserOwnedCompleted = true;
       }
 
@@ -162,6 +164,7 @@ public class AccountTransferController
             {
               Status.Phase = "Group Records";
               await TransferOwned(group.GroupId, groupStatus.RecordsStatus, groupStatus.VariablesStatus, null, null, cancellationToken).ConfigureAwait(false);
+              if (cancellationToken.IsCancellationRequested) return false;
               this.GroupsCompleted.Add(group.GroupId);
               Status.MigratedGroupCount += 1;
             }
@@ -510,6 +513,7 @@ public class AccountTransferController
       {
         Console.WriteLine($"EXCEPTION PROCESSING RECORD\n{r}\n{ex}");
         HandleRecordError(status, r, ex.ToString());
+        if (Status.Abort) throw;
         return;
       }
 
@@ -525,7 +529,7 @@ public class AccountTransferController
       status.Updated();
     }).ConfigureAwait(false))
     {
-      if (cancellationToken.IsCancellationRequested) return;
+      if (cancellationToken.IsCancellationRequested) break;
       status.TotalRecordCount = source.FetchedRecordCount(ownerId);
       status.Updated();
       if (ProcessRecord(r) == false)

@@ -250,7 +250,7 @@ public class ApiClient
 	{
 		HttpRequestMessage request = new HttpRequestMessage(method, resource);
 		if(authenticate)authenticator?.Invoke(request, totpCode);
-		if (!string.IsNullOrEmpty(SecretClientAccessKey))
+		if (!string.IsNullOrEmpty(SecretClientAccessKey) && resource.OriginalString.StartsWith(ApiBase))
 		{
 			request.Headers.Add("SecretClientAccessKey", SecretClientAccessKey);
 		}
@@ -345,14 +345,16 @@ public class ApiClient
 			{
 				request?.Dispose(); //make sure we dispose old content
 				request = requestSource();
-				CancellationTokenSource tokenSource = new CancellationTokenSource(timeout ?? DefaultTimeout);
+				using CancellationTokenSource tokenSource = new CancellationTokenSource(timeout ?? DefaultTimeout);
 				
 				if (BellaRiaInterface.DEBUG_REQUESTS) { UniLog.Log($"{request.Method} - {request.RequestUri}"); }
 				sendStart = DateTime.UtcNow;
 				retryCount++;
+				var previousResponse = response;
 				response = await this.Client.SendAsync(request,
 							HttpCompletionOption.ResponseHeadersRead, 
 							tokenSource.Token).ConfigureAwait(false);
+				previousResponse?.Dispose();
 				exitLoop = true;
 				
 				if (BellaRiaInterface.DEBUG_REQUESTS) { UniLog.Log($"RESULT for {request.Method} - {request.RequestUri}:\n{response.StatusCode}");}

@@ -50,9 +50,13 @@ public abstract class AssetInterface
             HttpRequestMessage request = Api.CreateRequest(DBToHttp(GenerateURL(signature), DB_Endpoint.Default));
 
             // Set download timeout and get the response
-            var cts = new CancellationTokenSource(TimeSpan.FromMinutes(30));
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(30));
             var response = await Api.Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
-            response.EnsureSuccessStatusCode();
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+                return null;
+            }
 
             // return the stream
             Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);

@@ -37,11 +37,15 @@ namespace BellaRia.Base
         public async Task<CloudResult> UpdateBadge(BadgeDefinition badge)
         {
             EntityId key = new EntityId(badge.OwnerId, badge.Id);
-            _cachedBadges.AddOrUpdate(key, badge, delegate (EntityId _, BadgeDefinition _)
+            var result = await Api.PUT<BadgeDefinition>($"owners/{badge.OwnerId}/badges/{badge.Id}", badge);
+            if (result.IsOK)
             {
-                return badge;
-            });
-            return await Api.PUT<BadgeDefinition>($"owners/{badge.OwnerId}/badges/{badge.Id}", badge);
+                _cachedBadges.AddOrUpdate(key, badge, delegate (EntityId _, BadgeDefinition _)
+                {
+                    return badge;
+                });
+            }
+            return result;
         }
     }
 }

@@ -55,9 +55,9 @@ public class GatherJob
     /// </summary>
     public float Progress {
         get {
-            // Returning 0 for a zero size avoids dividing by zero. Example: 750 of 1,000 bytes
-            // gives 0.75.
-            if (TotalBytes == 0)
+            // Returning 0 for a zero or unknown (-1) size avoids dividing by it. Example: 750 of
+            // 1,000 bytes gives 0.75.
+            if (TotalBytes <= 0)
                 return 0;
 
             return (float)((double)DownloadedBytes / (double)TotalBytes);
@@ -215,10 +215,17 @@ public class GatherJob
         // The file check means FinishGather runs only when a finished file is actually on disk.
         if (State == GatherJobState.Finished && File.Exists(FilePath))
         {
-            string finalizedPath = await FinishGather().ConfigureAwait(false);
-            // Gathering completed successfully, update the path
-            // FinishGatheriung might return null in case it wants to delete the gathered file, for example in case of DLL download
-            FilePath = finalizedPath;
+            try
+            {
+                string finalizedPath = await FinishGather().ConfigureAwait(false);
+                // Gathering completed successfully, update the path
+                // FinishGatheriung might return null in case it wants to delete the gathered file, for example in case of DLL download
+                FilePath = finalizedPath;
+            }
+            catch (Exception ex)
+            {
+                Fail(ex.ToString(), nonRecoverable: true, ex);
+            }
         }
 
         Active = false;

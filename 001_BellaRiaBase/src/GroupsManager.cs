@@ -139,7 +139,7 @@ namespace BellaRia.Base
 
         private async Task RunMembershipsUpdated()
         {
-            foreach (var group in _groupMemberships)
+            foreach (var group in _groupMemberships.ToList())
             {
                 await UpdateGroupInfo(group.GroupId);
             }

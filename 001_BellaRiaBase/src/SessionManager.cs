@@ -156,6 +156,8 @@ public class SessionManager : BellaRiaModule
 		{
 			UniLog.Warning("Error logging in: " + result.State + "\n" + result.Content);
 		}
+		if (!result.IsOK)
+			_ = cryptoProviderTask.ContinueWith(t => t.Result.provider.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
 		return result;
 	}
 
@@ -226,7 +228,7 @@ public class SessionManager : BellaRiaModule
 				var session = CurrentSession;
 				legacyLogoutTask = Task.Run(async () =>
 				{
-					if (session.OriginalLoginType == SessionLoginType.SAML2)
+					if (session.OriginalLoginType == SessionLoginType.SAML2 && session.LogoutUrlClientSide)
 					{
 						await LogoutSaml2(session).ConfigureAwait(false);
 					}
@@ -333,7 +335,7 @@ public class SessionManager : BellaRiaModule
 		{
 			while (!cancellationToken.IsCancellationRequested)
 			{
-				await Task.Delay(TimeSpan.FromSeconds(2.5), cancellationToken).ConfigureAwait(false);
+				await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(2.5), cancellationToken)).ConfigureAwait(false);
 				if (cancellationToken.IsCancellationRequested)
 					return false;
 

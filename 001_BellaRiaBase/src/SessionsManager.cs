@@ -108,9 +108,13 @@ namespace BellaRia.Base
 
             if (_sessionsChanged)
             {
-                bool addedOrRemoved = _sessionsAddedOrRemoved;
-                _sessionsAddedOrRemoved = false;
-                _sessionsChanged = false;
+                bool addedOrRemoved;
+                lock (_lock)
+                {
+                    addedOrRemoved = _sessionsAddedOrRemoved;
+                    _sessionsAddedOrRemoved = false;
+                    _sessionsChanged = false;
+                }
                 SessionsChanged?.Invoke(addedOrRemoved);
             }
 
@@ -322,6 +326,10 @@ namespace BellaRia.Base
                     _sessionsChanged = true;
 
                     data.info = info;
+                    if (!localUpdate)
+                    {
+                        data.lastExternalUpdate = info.LastUpdate;
+                    }
                     sessions[id] = data;
 					RunSessionUpdated(info, id);
                 }

@@ -57,7 +57,10 @@ namespace BellaRia.Base
                         ServerResponseTime = result.Entity.ResponseTimeMilliseconds;
                         LastServerUpdate = result.Entity.LastUpdate;
                     }
-                    LastServerStateFetch = DateTime.UtcNow;
+                    if (result.State != 0)
+                    {
+                        LastServerStateFetch = DateTime.UtcNow;
+                    }
                 });
                 _lastServerStatsUpdate = DateTime.UtcNow;
             }
@@ -97,7 +100,7 @@ namespace BellaRia.Base
             {
                 using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, ServerStatusEndpoint))
                 {
-                    HttpResponseMessage response = await Cloud.SafeHttpClient.SendAsync(request).ConfigureAwait(false);
+                    using HttpResponseMessage response = await Cloud.SafeHttpClient.SendAsync(request).ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)
                     {
                         return new CloudResult<ServerStatistics>(null, response.StatusCode, null, 1);

@@ -201,10 +201,10 @@ public class UserStatusManager : BellaRiaModule
 
     internal void SendStatusToUser(string userId)
     {
-        UniLog.Log($"SendStatusToUser: {userId}. OnlineStatus: {status.OnlineStatus}");
-        if (status.OnlineStatus == OnlineStatus.Invisible)
-            return;
         var _status = status;
+        UniLog.Log($"SendStatusToUser: {userId}. OnlineStatus: {_status?.OnlineStatus}");
+        if (_status == null || _status.OnlineStatus == OnlineStatus.Invisible)
+            return;
         _ = Task.Run(async () =>
         {
             await Cloud.HubClient.BroadcastStatus(_status, BroadcastTarget.ToContact(userId)).ConfigureAwait(false);

@@ -303,12 +303,12 @@ public class WebProxyUtility
     public static async Task<bool> TestProxy(WebProxy proxy, IPlatformProfile profile = null)
     {
         var uri = profile is null ? new Uri("http://google.com") : new Uri("http://" + profile?.Domain);
-        var httpClientHandler = new HttpClientHandler
+        using var httpClientHandler = new HttpClientHandler
         {
             Proxy = proxy
         };
-        var client = new HttpClient(httpClientHandler);
-        var response = await client.GetAsync(uri);
+        using var client = new HttpClient(httpClientHandler);
+        using var response = await client.GetAsync(uri);
 
         return response is not null and { StatusCode: not HttpStatusCode.UseProxy };
     }

@@ -248,7 +248,7 @@ namespace BellaRia.Base
         [JsonConverter(typeof(StringEnumConverter))]
         [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
         public ConfigReferenceType ConfigReferenceType { get; set; }
-        [JsonProperty(PropertyName = "configurationId")]
+        [JsonProperty(PropertyName = "configId")]
         [System.Text.Json.Serialization.JsonPropertyName("configId")]
         public string? ConfigId { get; set; }
 

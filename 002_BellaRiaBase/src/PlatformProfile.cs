@@ -70,7 +70,7 @@ public class PlatformProfile : IPlatformProfile
                 _legacyProfiles.Add(platformProfile);
             }
             catch (Exception ex) {
-                UniLog.Warning($"Exception loading legacy profile: {path}\n{ex}");
+                UniLog.Warning($"Exception loading legacy profile: {filePath}\n{ex}");
             }
         }
     }
@@ -440,26 +440,11 @@ public class PlatformProfile : IPlatformProfile
     {
         get
         {
-            // When overrides are present, yields only their non-null raw entries without the
-            // GroupId prefix. Otherwise yields the full default path of every FavoriteEntity value
-            // through FavoriteVariable.
-            var overrides = FavoriteVariableOverrides;
-            if (overrides != null)
+            // Yields the full path of every FavoriteEntity value through FavoriteVariable, so an
+            // override replaces its default path and a null or missing entry keeps the default.
+            foreach (FavoriteEntity entity in Enum.GetValues(typeof(FavoriteEntity)))
             {
-                foreach (var entry in FavoriteVariableOverrides)
-                {
-                    if (entry != null)
-                    {
-                        yield return entry;
-                    }
-                }
-            }
-            else
-            {
-                foreach (FavoriteEntity entity in Enum.GetValues(typeof(FavoriteEntity)))
-                {
-                    yield return FavoriteVariable(entity);
-                }
+                yield return FavoriteVariable(entity);
             }
         }
     }

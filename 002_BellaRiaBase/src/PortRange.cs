@@ -113,7 +113,10 @@ public class PortRange
 
     public int Next()
     {
-        return AvailablePorts.FirstOrDefault();
+        lock (_lock)
+        {
+            return AvailablePorts.FirstOrDefault();
+        }
     }
 
     /// <summary>

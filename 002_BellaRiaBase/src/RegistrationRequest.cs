@@ -1,6 +1,6 @@
 /*
- * Carries the fields of a new-account request and tidies the user-entered text. Preprocess trims
- * the username, strips zero-width spaces from it and turns every whitespace character into a plain
+ * Carries the fields of a new-account request and tidies the user-entered text. Preprocess strips
+ * zero-width spaces from the username, trims it and turns every whitespace character into a plain
  * space. It also trims the email and lowers its case. The validity properties read the current
  * field values, so they see the cleaned values only after Preprocess has run.
  */
@@ -46,8 +46,8 @@ public class RegistrationRequest
     public void Preprocess()
     {
         // Cleanup
-        Username = Username?.Trim()?.Replace("\u200B", ""); // Remove zero-width-space characters
-        Email = Email?.Trim().ToLower();
+        Username = Username?.Replace("\u200B", "").Trim(); // Remove zero-width-space characters
+        Email = Email?.Trim().ToLowerInvariant();
 
         if (Username != null)
         {

@@ -96,6 +96,8 @@ public class AccountTests
 		try
 		{
 			var cloud = fixture.NewCloud();
+			using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+				Assert.False(await cloud.Session.LoginSaml2("urn:standin:idp", cloud.SecretMachineId, cancel.Token));
 			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 			Assert.True(await cloud.Session.LoginSaml2("urn:standin:idp", cloud.SecretMachineId, timeout.Token));
 			var session = cloud.Session.CurrentSession;

@@ -182,6 +182,41 @@ public class AccountTransferTests
 		}
 	}
 
+	// A transfer cancelled in the contacts, then in the records, marks neither done, so the next run
+	// brings both over
+	[Fact]
+	public async Task CancelledTransferResumes()
+	{
+		var (me, friend) = await Hub.Contacts(fixture);
+		var id = me.CurrentUserID;
+		await Store(me, New(id, "R-box", RecordTypes.OBJECT));
+		var target = new CloudFixture();
+		await target.InitializeAsync();
+		try
+		{
+			var config = RecordsOnly();
+			config.MigrateContacts = true;
+			var (moved, transfer) = await Move(target, config, me, friend);
+			var cancel = new CancellationTokenSource();
+			string stopAt = null;
+			transfer.ProgressMessagePosted += m => { if (stopAt != null && m.StartsWith(stopAt)) cancel.Cancel(); };
+			foreach (var step in new[] { "Transfering contacts", "Transferring records" })
+			{
+				(cancel, stopAt) = (new CancellationTokenSource(), step);
+				Assert.False(await transfer.Transfer(cancel.Token));
+			}
+			stopAt = null;
+
+			Assert.True(await transfer.Transfer(CancellationToken.None), transfer.Status.Error);
+			Assert.Contains((await moved.Contacts.GetContacts()).Entity, c => c.ContactUserId == friend.CurrentUserID);
+			Assert.True((await moved.Records.GetRecord<Record>(id, "R-box")).IsOK);
+		}
+		finally
+		{
+			await target.DisposeAsync();
+		}
+	}
+
 	// A target out of space aborts the transfer with that error, the record failed
 	[Fact]
 	public async Task OutOfSpaceAborts()
@@ -195,8 +230,9 @@ public class AccountTransferTests
 		{
 			target.State().UserQuotaBytes = 3_000;
 			var (moved, transfer) = await Move(target, RecordsOnly(), me);
-			await transfer.Transfer(CancellationToken.None);
-			Assert.Equal(("Out of space", true), (transfer.Status.Error, transfer.Status.Abort));
+			Assert.False(await transfer.Transfer(CancellationToken.None));
+			Assert.Equal(("Error", true), (transfer.Status.Phase, transfer.Status.Abort));
+			Assert.Contains("Out of space", transfer.Status.Error);
 			var failure = Assert.Single(transfer.Status.UserRecordsStatus.FailedRecords);
 			Assert.Contains("Out of space", failure.FailureReason);
 			Assert.False((await moved.Records.GetRecord<Record>(id, "R-big")).IsOK);

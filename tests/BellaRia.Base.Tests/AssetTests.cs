@@ -123,6 +123,15 @@ public class AssetTests
 		using var read = new MemoryStream();
 		await stream.CopyToAsync(read);
 		Assert.Equal(bytes, read.ToArray());
+
+		var failing = new AssetGatherer<FailingFinishJob>(cloud) { TemporaryPath = Path.GetTempPath() }.Gather(cloud.Assets.GenerateURLWithExtension(hash, "bin"));
+		await failing.Task.WaitAsync(TimeSpan.FromSeconds(30));
+		Assert.Equal((GatherJobState.Failed, false), (failing.State, failing.Active));
+	}
+
+	sealed class FailingFinishJob : GatherJob
+	{
+		protected override Task<string> FinishGather() => throw new IOException("The disk is full");
 	}
 
 	sealed class CountingJob : GatherJob

@@ -32,6 +32,20 @@ public class BuildModelTests
 		Assert.NotEqual(id, Id(version, platform, type));
 	}
 
+	[Fact]
+	public void Channel_KeepsConfigIdAcrossSerializers()
+	{
+		var channel = new BuildChannel
+		{
+			ChannelId = BuildChannel.GenerateChannelId, BuildReferenceType = BuildReferenceType.VersionNumber, BuildId = "2025.1.2",
+			ConfigReferenceType = ConfigReferenceType.ConfigId, ConfigId = "U-owner:cfg",
+		};
+		var viaNewtonsoft = System.Text.Json.JsonSerializer.Deserialize<BuildChannel>(JsonConvert.SerializeObject(channel));
+		var viaSystemText = JsonConvert.DeserializeObject<BuildChannel>(System.Text.Json.JsonSerializer.Serialize(channel));
+		Assert.Equal(("U-owner:cfg", true), (viaNewtonsoft.ConfigId, viaNewtonsoft.IsValid));
+		Assert.Equal(("U-owner:cfg", true), (viaSystemText.ConfigId, viaSystemText.IsValid));
+	}
+
 	[Theory]
 	[InlineData(BuildType.ServerClient, true, false)]
 	[InlineData(BuildType.AppMonitorClient, true, false)]

@@ -65,6 +65,6 @@ public class PlatformProfileTests
 		profile.FavoriteVariableOverrides = new[] { null, "Home" };
 		Assert.Equal("G-Sample.Favorites.Avatar", profile.FavoriteVariable(FavoriteEntity.Avatar));
 		Assert.Equal("G-Sample.Home", profile.FavoriteVariable(FavoriteEntity.Keyboard));
-		Assert.Equal(new[] { "Home" }, profile.PlatformVariables);
+		Assert.Equal(Enum.GetValues<FavoriteEntity>().Select(profile.FavoriteVariable), profile.PlatformVariables);
 	}
 }

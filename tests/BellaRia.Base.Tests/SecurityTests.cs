@@ -89,6 +89,7 @@ public class SecurityTests
 		config.SecretClientAccessKey = "secret-key";
 		var cloud = fixture.NewCloud(config);
 		Assert.True((await cloud.Stats.HealthCheck()).IsOK);
+		Assert.False(cloud.Api.CreateRequest("https://assets.example.com/file", HttpMethod.Get).Headers.Contains("SecretClientAccessKey"));
 		Assert.Equal(HttpStatusCode.Forbidden, (await browser.GetAsync(page)).StatusCode);
 		await cloud.Security.EnsureIPAllowed();
 		Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync(page)).StatusCode);

@@ -104,6 +104,10 @@ public class SessionsTests
 		var listed = new List<SessionInfo>();
 		sessions.GetSessions(listed);
 		Assert.Equal(new[] { "S-fresh" }, listed.Select(s => s.SessionId));
+		sessions.UpdateSessionInfo(new SessionInfo("S-b") { LastUpdate = now.AddMinutes(-6) });
+		sessions.UpdateSessionInfo(new SessionInfo("S-b") { LastUpdate = now });
+		sessions.RemoveSession("S-b", now, isLocalRemoval: true);
+		Assert.NotNull(sessions.TryGetInfo("S-b"));
 
 		sessions.ListingSettings = new UniverseListing();
 		sessions.UpdateSessionInfo(new SessionInfo("S-other") { UniverseId = "U-other", LastUpdate = now });

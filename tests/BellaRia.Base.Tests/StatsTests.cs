@@ -23,6 +23,13 @@ public class StatsTests
 		Assert.True(await CloudAdmin.Eventually(() => cloud.Stats.LastServerStateFetch != default));
 		Assert.Equal(BellaRia.Base.ServerStatus.Good, cloud.Stats.ServerStatus);
 		Assert.True(DateTime.UtcNow - cloud.Stats.LastServerUpdate < TimeSpan.FromMinutes(1));
+
+		var config = fixture.Config();
+		config.ServerStatusEndpoint = "http://127.0.0.1:1/status";
+		var unreachable = fixture.NewCloud(config);
+		unreachable.Stats.Update();
+		await Task.Delay(1000);
+		Assert.Equal(BellaRia.Base.ServerStatus.NoInternet, unreachable.Stats.ServerStatus);
 	}
 
 	// K2: the heartbeat counts an instance, the online stats count the users
