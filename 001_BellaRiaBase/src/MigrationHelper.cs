@@ -199,15 +199,19 @@ namespace BellaRia.Base
             {
                 if (url.Scheme == from.DBScheme)
                 {
-                    return str.Replace(from.DBScheme, to.DBScheme);
+                    return to.DBScheme + str.Substring(from.DBScheme.Length);
                 }
                 else if (url.Scheme == from.SessionScheme)
                 {
-                    return str.Replace(from.SessionScheme, to.SessionScheme);
+                    return to.SessionScheme + str.Substring(from.SessionScheme.Length);
                 }
                 else if (url.Scheme == from.RecordScheme)
                 {
-                    return str.Replace(from.RecordScheme, to.RecordScheme);
+                    return to.RecordScheme + str.Substring(from.RecordScheme.Length);
+                }
+                else if (url.Scheme == from.UserSessionScheme)
+                {
+                    return to.UserSessionScheme + str.Substring(from.UserSessionScheme.Length);
                 }
             }
 
