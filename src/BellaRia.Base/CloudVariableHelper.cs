@@ -284,14 +284,14 @@ public static partial class CloudVariableHelper
             }
         }
 
-        (var isValid, var obj) = parser(encodedValue);
-        if (isValid && obj is T t)
+        (var isValid, var parsed) = parser(encodedValue);
+        if (isValid && parsed is T t)
         {
             value = t;
             return true;
         }
 
-        if (!isValid || !TryConvertTo(obj, out value))
+        if (!isValid || !TryConvertTo(parsed, out value))
         {
             value = default;
             return false;

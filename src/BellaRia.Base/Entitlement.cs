@@ -56,8 +56,8 @@ public abstract class Entitlement
 			return;
 		if (EntitlementOrigins == null)
 			EntitlementOrigins = new HashSet<string>();
-		foreach (var i in other.EntitlementOrigins)
-			EntitlementOrigins.Add(i);
+		foreach (var origin in other.EntitlementOrigins)
+			EntitlementOrigins.Add(origin);
 	}
 
 	public void ReplaceEntitlementOriginsFrom(Entitlement other)

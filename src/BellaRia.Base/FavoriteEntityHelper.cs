@@ -1,5 +1,5 @@
 /*
- * Extension that treats only the zero FavoriteEntity value as publicly readable.
+ * Extension that treats only the Avatar favorite as publicly readable.
  */
 namespace BellaRia.Base;
 
@@ -7,7 +7,7 @@ public static class FavoriteEntityHelper
 {
 	public static bool IsPubliclyReadable(this FavoriteEntity entity)
 	{
-		if (entity != 0)
+		if (entity != FavoriteEntity.Avatar)
 		{
 			return false;
 		}

@@ -7,11 +7,11 @@ public sealed class JsonStringEnumConverterAttribute : JsonConverterAttribute
 {
     private readonly object _defaultValue;
 
-    public JsonStringEnumConverterAttribute(Type converterType, object defaultValue)
+    public JsonStringEnumConverterAttribute(Type enumType, object defaultValue)
     {
-        if (defaultValue.GetType() != converterType)
+        if (defaultValue.GetType() != enumType)
         {
-            throw new ArgumentException($"Default value must be of type: {converterType.Name}");
+            throw new ArgumentException($"Default value must be of type: {enumType.Name}");
         }
 
         _defaultValue = defaultValue;

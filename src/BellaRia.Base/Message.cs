@@ -93,8 +93,7 @@ public class Message
 	/// </summary>
 	public T ExtractContent<T>()
 	{
-		string content = this.Content;
-		return System.Text.Json.JsonSerializer.Deserialize<T>(content);
+		return System.Text.Json.JsonSerializer.Deserialize<T>(Content);
 	}
 
 	/// <summary>
@@ -103,8 +102,7 @@ public class Message
 	/// </summary>
 	public void SetContent<T>(T obj)
 	{
-		string content = System.Text.Json.JsonSerializer.Serialize(obj);
-		this.Content = content;
+		Content = System.Text.Json.JsonSerializer.Serialize(obj);
 	}
 
 	[JsonProperty(PropertyName = "sendTime")]

@@ -10,7 +10,6 @@ using System;
 using System.Net;
 using System.Text.Json.Serialization;
 using Newtonsoft.Json;
-using Newtonsoftt = Newtonsoft.Json;
 
 namespace BellaRia.Base;
 
@@ -57,7 +56,7 @@ public class NetworkNodeInfo
     /// </summary>
     [JsonProperty(PropertyName = "nodeType")]
     [JsonPropertyName("nodeType")]
-    [Newtonsoftt.JsonConverter(typeof(Newtonsoftt.Converters.StringEnumConverter))]
+    [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     [System.Text.Json.Serialization.JsonConverter(typeof(JsonStringEnumConverter))]
     public NetworkNodeType NodeType { get; set; }
 
@@ -80,7 +79,7 @@ public class NetworkNodeInfo
     /// Checks if the node has room for users. If <see cref="Capacity"/> is negative, it's unknown, so returns true.
     /// If it's 0, the node is shutting down, so returns false.
     /// </summary>
-    [Newtonsoftt.JsonIgnore]
+    [Newtonsoft.Json.JsonIgnore]
     [System.Text.Json.Serialization.JsonIgnore]
     public bool HasCapacity => Capacity < 0 || Capacity > UserCount;
 
@@ -88,7 +87,7 @@ public class NetworkNodeInfo
     /// At Capacity 0, HasCapacity is also false for any non-negative UserCount, so ShouldUse would
     /// reject the node by either check.
     /// </summary>
-    [Newtonsoftt.JsonIgnore]
+    [Newtonsoft.Json.JsonIgnore]
     [System.Text.Json.Serialization.JsonIgnore]
     public bool IsShuttingDown => Capacity == 0;
 

@@ -259,10 +259,10 @@ public class PlatformProfile : IPlatformProfile
         if (FavoriteVariableOverrides != null && enumValue < FavoriteVariableOverrides.Length)
         {
             //null means inherit
-            var enumName = FavoriteVariableOverrides[enumValue];
-            if (enumName != null)
+            var overrideName = FavoriteVariableOverrides[enumValue];
+            if (overrideName != null)
             {
-                return GroupId + "." + enumName;
+                return GroupId + "." + overrideName;
             }
         }
 
@@ -347,9 +347,8 @@ public class PlatformProfile : IPlatformProfile
 
     public bool ExtractRecordID(Uri recordUri, out string ownerId, out string recordId)
     {
-	    var ignored = false;
 	    // Calls the full overload and discards its linked flag.
-	    return ExtractRecordID(recordUri, out ownerId, out recordId, out ignored);
+	    return ExtractRecordID(recordUri, out ownerId, out recordId, out _);
     }
 
     public bool ExtractRecordID(Uri recordUri, out string ownerId, out string recordId, out bool isLinked)
@@ -397,8 +396,7 @@ public class PlatformProfile : IPlatformProfile
 
     public bool ExtractRecordPath(Uri recordUri, out string ownerId, out string recordPath)
     {
-		var ignored = false;
-		return ExtractRecordPath(recordUri, out ownerId, out recordPath, out ignored);
+		return ExtractRecordPath(recordUri, out ownerId, out recordPath, out _);
     }
 
     /// <summary>
