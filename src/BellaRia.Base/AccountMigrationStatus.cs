@@ -166,9 +166,7 @@ namespace BellaRia.Base
 		
 		public GroupMigrationStatus GetGroupStatus(string ownerId, string groupName)
 		{
-			var groupStatuses = GroupStatuses;
-			
-			var status = groupStatuses?.FirstOrDefault(s => s.OwnerId == ownerId);
+			var status = GroupStatuses?.FirstOrDefault(s => s.OwnerId == ownerId);
 			
 			if(status == null)
 			{

@@ -223,13 +223,13 @@ public class AccountTransferController
   {
     this.Status.Phase = "Migrating exit messages";
     this.SetProgressMessage(this.Status.Phase);
-    var events = await this.source.GetExitMessages().ConfigureAwait(false);
-    if (events == null)
+    var exitMessages = await this.source.GetExitMessages().ConfigureAwait(false);
+    if (exitMessages == null)
       return;
 
-    foreach (var evt in events)
+    foreach (var exitMessage in exitMessages)
     {
-      await this.target.StoreExitMessage(evt).ConfigureAwait(false);
+      await this.target.StoreExitMessage(exitMessage).ConfigureAwait(false);
     }
   }
 
@@ -251,9 +251,9 @@ public class AccountTransferController
         var variables = new List<CloudVariable>();
         foreach (var variable in variablesToMigrate)
         {
-          CloudVariable v = await this.source.GetVariable(ownerId, variable).ConfigureAwait(false);
-          if (v != null)
-            variables.Add(v);
+          CloudVariable cloudVariable = await this.source.GetVariable(ownerId, variable).ConfigureAwait(false);
+          if (cloudVariable != null)
+            variables.Add(cloudVariable);
         }
 
         // favorites map
@@ -304,12 +304,12 @@ public class AccountTransferController
       if (config.MigrateRecordAuditLog)
       {
         // transfer record audit log
-        await TrasnferRecordAuditLog(ownerId).ConfigureAwait(false);
+        await TransferRecordAuditLog(ownerId).ConfigureAwait(false);
       }
     }
   }
 
-  private async Task TrasnferRecordAuditLog(string ownerId)
+  private async Task TransferRecordAuditLog(string ownerId)
   {
     Status.Phase = "Record Audit Log";
     this.SetProgressMessage("Transferring record audit log for " + ownerId);

@@ -59,8 +59,7 @@ public abstract class AssetInterface
             }
 
             // return the stream
-            Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            return stream;
+            return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         }
         catch (HttpRequestException)
         {

@@ -22,8 +22,7 @@ namespace BellaRia.Base
                 return new CloudResult<BadgeDefinition>(badge, HttpStatusCode.OK);
             }
 
-            CloudResult<BadgeDefinition> request = await Api.GET<BadgeDefinition>($"owners/{ownerId}/badges/{badgeId}");
-            CloudResult<BadgeDefinition> result = request;
+            CloudResult<BadgeDefinition> result = await Api.GET<BadgeDefinition>($"owners/{ownerId}/badges/{badgeId}");
             if (result.IsOK)
             {
                 _cachedBadges.AddOrUpdate(key, result.Entity, delegate (EntityId _, BadgeDefinition _)

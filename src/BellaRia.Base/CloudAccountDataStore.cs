@@ -152,14 +152,14 @@ namespace BellaRia.Base
 
 		public virtual async IAsyncEnumerable<GroupData> GetGroups()
 		{
-			var ownerships = await Cloud.Groups.GetUserGroupMemeberships().ConfigureAwait(false);
-			foreach (var m in ownerships.Entity)
+			var memberships = await Cloud.Groups.GetUserGroupMemeberships().ConfigureAwait(false);
+			foreach (var membership in memberships.Entity)
 			{
-				var gr = await Cloud.Groups.GetGroup(m.GroupId).ConfigureAwait(false);
-				if (gr.Entity.AdminUserId == Cloud.Session.CurrentUserID) // we only migrate groups that we are our own
+				var groupResult = await Cloud.Groups.GetGroup(membership.GroupId).ConfigureAwait(false);
+				if (groupResult.Entity.AdminUserId == Cloud.Session.CurrentUserID) // we only migrate groups that we are our own
 				{
-					var gs = await Cloud.Storage.GetStorage(m.GroupId).ConfigureAwait(false);
-					yield return new GroupData(gr.Entity, gs.Entity);
+					var storageResult = await Cloud.Storage.GetStorage(membership.GroupId).ConfigureAwait(false);
+					yield return new GroupData(groupResult.Entity, storageResult.Entity);
 				}
 			}
 		}
@@ -202,7 +202,7 @@ namespace BellaRia.Base
 				ProgressMessage?.Invoke($"Fetching records through search, phase {phase}");
 				searchProgressReport?.Invoke($"Fetching records through search, phase {phase}");
 				DateTime? lastDate = null;
-				HashSet<string> groupsFetched = new HashSet<string>();
+				HashSet<string> fetchedInPass = new HashSet<string>();
 				while (true) // We will at some point reach the end of records the search can give us
 				{
 					// We reset this due to the situation where we need to restart the search process multiple times due to duplicate dates
@@ -236,7 +236,7 @@ namespace BellaRia.Base
 					while (true) // This fetches in additional batch in the current search
 					{
 						int countBefore = search.Records.Count;
-						searchProgressReport?.Invoke($"Fetching records through search, phase {phase}, Fetching count: {offset} - {DateTime.UtcNow}, GroupFetched: {groupsFetched.Count}");
+						searchProgressReport?.Invoke($"Fetching records through search, phase {phase}, Fetching count: {offset} - {DateTime.UtcNow}, GroupFetched: {fetchedInPass.Count}");
 
 						await search.EnsureResults(offset, 25, throwOnInfraError: true, processPendingChanges: 1000, timeout: TimeSpan.FromMinutes(5)).ConfigureAwait(false);
 						offset += 100;
@@ -268,13 +268,13 @@ namespace BellaRia.Base
 					// Cleared again as soon as this search gives us a record we haven't seen in this pass
 					noNewRecords = true;
 
-					searchProgressReport?.Invoke($"Fetching records through search, phase {phase}, Processing count: {offset} - {DateTime.UtcNow}, GroupFetched: {groupsFetched.Count}");
+					searchProgressReport?.Invoke($"Fetching records through search, phase {phase}, Processing count: {offset} - {DateTime.UtcNow}, GroupFetched: {fetchedInPass.Count}");
 
 					// Process downloaded records
 					foreach (var r in search.Records)
 					{
 						// Track records fetched in this pass
-						if (!groupsFetched.Add(r.RecordId)) continue;
+						if (!fetchedInPass.Add(r.RecordId)) continue;
 
 						noNewRecords = false;
 
@@ -525,21 +525,21 @@ namespace BellaRia.Base
 				if (CONFLICTING_IDS.Contains(record.RecordId))
 				{
 					// We use the independent fetch
-					var r = await Cloud.Records.GetRecord<Record>(record.OwnerId, record.RecordId, allowCachedResult: false).ConfigureAwait(false);
-					if (r.IsOK)
+					var existing = await Cloud.Records.GetRecord<Record>(record.OwnerId, record.RecordId, allowCachedResult: false).ConfigureAwait(false);
+					if (existing.IsOK)
 					{
 						if (!overwriteOnConflict
-							&& r.Entity.MigrationMetadata != null && r.Entity.MigrationMetadata.TargetVersion != null // This gets skipped when there is no migration metadata (first migration for that account, validating conflict makes it always resolve in migration, breaking everything)
-							&& !RecordHelper.IsSameVersion(r.Entity.Version, r.Entity.MigrationMetadata.TargetVersion.Value))
+							&& existing.Entity.MigrationMetadata != null && existing.Entity.MigrationMetadata.TargetVersion != null // This gets skipped when there is no migration metadata (first migration for that account, validating conflict makes it always resolve in migration, breaking everything)
+							&& !RecordHelper.IsSameVersion(existing.Entity.Version, existing.Entity.MigrationMetadata.TargetVersion.Value))
 						{
 							// This record has been updated after the migration process has started
 							// In other words, a user has somehow restarted migration and this one is in conflict
 							return new StoreResultData(RecordStoreResult.Conflict, null);
 						}
-						record.Version = r.Entity.Version;
+						record.Version = existing.Entity.Version;
 						record.IncrementLocalVersion("MIGRATION", record.Version.LastModifyingUserId);
-						record.MigrationMetadata.PreviousMigration = r.Entity.MigrationMetadata;
-						record.MigrationMetadata.TargetVersion = r.Entity.Version;
+						record.MigrationMetadata.PreviousMigration = existing.Entity.MigrationMetadata;
+						record.MigrationMetadata.TargetVersion = existing.Entity.Version;
 					}
 				}
 

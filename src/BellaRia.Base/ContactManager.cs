@@ -473,8 +473,7 @@ namespace BellaRia.Base
             UpdateContactRequestCount();
             return Task.Run(async () =>
             {
-                bool result = await Cloud.HubClient.UpdateContact(contact);
-                return result;
+                return await Cloud.HubClient.UpdateContact(contact);
             });
         }
 
@@ -559,7 +558,7 @@ namespace BellaRia.Base
         {
             lock (_lock)
             {
-                bool listenRequestChanged = false;
+                bool contactRequestChanged = false;
                 bool justAccepted = false;
                 if (contacts.TryGetValue(contact.ContactUserId, out var contactData))
                 {
@@ -570,7 +569,7 @@ namespace BellaRia.Base
 
                     if(contact.IsContactRequest != contactData.Contact.IsContactRequest)
                     {
-                        listenRequestChanged = true;
+                        contactRequestChanged = true;
                     }
 
                     contactData.Contact = contact;
@@ -589,7 +588,7 @@ namespace BellaRia.Base
                     }
                     if (contact.IsContactRequest)
                     {
-                        listenRequestChanged = true;
+                        contactRequestChanged = true;
                     }
                 }
 
@@ -615,7 +614,7 @@ namespace BellaRia.Base
                     });
                 }
 
-                if (listenRequestChanged)
+                if (contactRequestChanged)
                 {
                     Task.Run(UpdateContactRequestCount);
                 }

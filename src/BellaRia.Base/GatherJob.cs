@@ -60,7 +60,7 @@ public class GatherJob
             if (TotalBytes <= 0)
                 return 0;
 
-            return (float)((double)DownloadedBytes / (double)TotalBytes);
+            return (float)((double)DownloadedBytes / TotalBytes);
         }
     }
 
@@ -217,10 +217,9 @@ public class GatherJob
         {
             try
             {
-                string finalizedPath = await FinishGather().ConfigureAwait(false);
                 // Gathering completed successfully, update the path
                 // FinishGatheriung might return null in case it wants to delete the gathered file, for example in case of DLL download
-                FilePath = finalizedPath;
+                FilePath = await FinishGather().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -350,7 +349,7 @@ public class GatherJob
             if (File.Exists(this.FilePath))
                 File.Delete(this.FilePath);
 
-            using (var requestStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            using (var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
             {
                 // CreateNew throws if the file already exists, which the delete above prevents.
                 using (var fileStream = new FileStream(FilePath, FileMode.CreateNew))
@@ -363,7 +362,7 @@ public class GatherJob
                         int read;
                         do
                         {
-                            read = await requestStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
+                            read = await responseStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
                             if (read <= 0)
                                 break;
 

@@ -139,9 +139,9 @@ namespace BellaRia.Base
 
         private async Task RunMembershipsUpdated()
         {
-            foreach (var group in _groupMemberships.ToList())
+            foreach (var membership in _groupMemberships.ToList())
             {
-                await UpdateGroupInfo(group.GroupId);
+                await UpdateGroupInfo(membership.GroupId);
             }
             MembershipsUpdated?.Invoke(_groupMemberships);
         }
@@ -213,8 +213,8 @@ namespace BellaRia.Base
 
             var groupResult = await groupTask.ConfigureAwait(false);
             var memberResult = await memberTask.ConfigureAwait(false);
-            var groupStorage = await groupStorageTask.ConfigureAwait(false);
-            var memberStorage = await memberStorageTask.ConfigureAwait(false);
+            var groupStorageResult = await groupStorageTask.ConfigureAwait(false);
+            var memberStorageResult = await memberStorageTask.ConfigureAwait(false);
             lock (_groupsLock)
             {
                 if (groupResult.IsOK)
@@ -229,13 +229,13 @@ namespace BellaRia.Base
                     GroupMemberUpdated?.Invoke(memberResult.Entity);
                 }
 
-                if (groupStorage.IsOK)
+                if (groupStorageResult.IsOK)
                 {
-                    _groupStorages[groupId] = groupStorage.Entity;
+                    _groupStorages[groupId] = groupStorageResult.Entity;
                 }
-                if (memberStorage.IsOK)
+                if (memberStorageResult.IsOK)
                 {
-                    _groupMemberStorages[groupId] = memberStorage.Entity;
+                    _groupMemberStorages[groupId] = memberStorageResult.Entity;
                 }
             }
         }

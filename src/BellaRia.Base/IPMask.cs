@@ -47,7 +47,7 @@ public readonly struct IPMask
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(prefixLength, 1);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(prefixLength, 128);
-        BytesV4 = PrefixLengthToBytes((byte) Math.Min(prefixLength, (byte) 32), 4);
+        BytesV4 = PrefixLengthToBytes(Math.Min(prefixLength, (byte) 32), 4);
         BytesV6 = PrefixLengthToBytes(prefixLength, 16);
     }
 

@@ -90,18 +90,18 @@ public class NetworkNodeManager : INetworkNodeManager, IHubNetworkingClient
 		var result = await GetNetworkNodes(Cloud.UniverseID);
 		if (result.IsOK)
 		{
-			var set = Pool.BorrowHashSet<string>();
+			var previousIds = Pool.BorrowHashSet<string>();
 
 			if (_nodes != null)
 			{
 				foreach (var node in _nodes)
-					set.Add(node.NodeId);
+					previousIds.Add(node.NodeId);
 			}
 
 			bool changeDetected = false;
 			foreach (var node in result.Entity)
 			{
-				if (!set.Remove(node.NodeId))
+				if (!previousIds.Remove(node.NodeId))
 				{
 					// new item
 					changeDetected = true;
@@ -109,10 +109,10 @@ public class NetworkNodeManager : INetworkNodeManager, IHubNetworkingClient
 				}
 			}
 
-			if (set.Count > 0)
+			if (previousIds.Count > 0)
 				changeDetected = true;
 
-			Pool.Return(ref set);
+			Pool.Return(ref previousIds);
 			_nodes = result.Entity;
 
 			if (changeDetected)

@@ -88,9 +88,9 @@ public abstract class RecordUploadTaskBase<R> where R : Record, new()
 		var stored = await Cloud.Records.GetRecord<R>(Record.OwnerId, Record.RecordId, allowCachedResult: false).ConfigureAwait(false);
 		if (stored.IsOK)
 		{
-			var v = Record.Version;
-			if (RecordHelper.IsSameVersion(stored.Entity.Version, v)
-				|| RecordHelper.IsSameVersion(stored.Entity.Version, new RecordVersion(v.GlobalVersion + 1, v.LocalVersion, v.LastModifyingUserId, v.LastModifyingMachineId)))
+			var version = Record.Version;
+			if (RecordHelper.IsSameVersion(stored.Entity.Version, version)
+				|| RecordHelper.IsSameVersion(stored.Entity.Version, new RecordVersion(version.GlobalVersion + 1, version.LocalVersion, version.LastModifyingUserId, version.LastModifyingMachineId)))
 			{
 				WasAlreadySynced = true;
 				StageDescription = "Already synced";
@@ -115,8 +115,8 @@ public abstract class RecordUploadTaskBase<R> where R : Record, new()
 			var current = await Cloud.Records.GetRecord<R>(Record.OwnerId, Record.RecordId, allowCachedResult: false).ConfigureAwait(false);
 			if (current.IsOK)
 			{
-				var v = Record.Version;
-				Record.Version = new RecordVersion(current.Entity.Version.GlobalVersion, v.LocalVersion, v.LastModifyingUserId, v.LastModifyingMachineId);
+				var version = Record.Version;
+				Record.Version = new RecordVersion(current.Entity.Version.GlobalVersion, version.LocalVersion, version.LastModifyingUserId, version.LastModifyingMachineId);
 				result = await Cloud.Records.UpsertRecord(Record).ConfigureAwait(false);
 			}
 		}

@@ -131,7 +131,7 @@ public class SessionManager : BellaRiaModule
 		credentials.RememberMe = rememberMe;
 		credentials.MachineBound = true;
 
-		var cryptoProviderTask = SecurityManager.GenerateCryptoData();
+		var cryptoDataTask = SecurityManager.GenerateCryptoData();
 
 		CloudResult<UserSessionResult<UserSession>> result;
 		if (_useLegacyLogin)
@@ -149,15 +149,15 @@ public class SessionManager : BellaRiaModule
 		{
 			Cloud.ProcessUserSessionResult(result.Entity);
 			var session = result.Entity.Entity;
-			var cryptoProvider = await cryptoProviderTask.ConfigureAwait(false);
-			await ActivateSession(session, cryptoProvider).ConfigureAwait(false);
+			var cryptoData = await cryptoDataTask.ConfigureAwait(false);
+			await ActivateSession(session, cryptoData).ConfigureAwait(false);
 		}
 		else if (result.Content != "TOTP")
 		{
 			UniLog.Warning("Error logging in: " + result.State + "\n" + result.Content);
 		}
 		if (!result.IsOK)
-			_ = cryptoProviderTask.ContinueWith(t => t.Result.provider.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
+			_ = cryptoDataTask.ContinueWith(t => t.Result.provider.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
 		return result;
 	}
 
@@ -327,7 +327,7 @@ public class SessionManager : BellaRiaModule
 
 		var loginId = CryptoHelper.GenerateReadableCryptoToken(32);
 
-		var cryptoProviderTask = SecurityManager.GenerateCryptoData();
+		var cryptoDataTask = SecurityManager.GenerateCryptoData();
 
 		Process.Start(new ProcessStartInfo(_saml2Endpoint + $"Login?samlEntityId={Uri.EscapeDataString(samlEntityId)}&loginId={Uri.EscapeDataString(loginId)}&secretMachineId={Uri.EscapeDataString(secretMachineId)}") { UseShellExecute = true });
 		var start = DateTime.UtcNow;
@@ -339,18 +339,17 @@ public class SessionManager : BellaRiaModule
 				if (cancellationToken.IsCancellationRequested)
 					return false;
 
-				var session = await GetExternalLogin(loginId).ConfigureAwait(false);
-				if (session.State == HttpStatusCode.NotFound)
+				var result = await GetExternalLogin(loginId).ConfigureAwait(false);
+				if (result.State == HttpStatusCode.NotFound)
 				{
 					// 2 minutes should be enought generally
 					if ((DateTime.UtcNow - start).TotalMinutes > 2)
 						return false;
 				}
-				if (session.State == HttpStatusCode.OK && session.Entity != null)
+				if (result.State == HttpStatusCode.OK && result.Entity != null)
 				{
-					var s = session.Entity;
-					var cryptoProvider = await cryptoProviderTask.ConfigureAwait(false);
-					await ActivateSession(s, cryptoProvider).ConfigureAwait(false);
+					var cryptoData = await cryptoDataTask.ConfigureAwait(false);
+					await ActivateSession(result.Entity, cryptoData).ConfigureAwait(false);
 					return true;
 				}
 			}

@@ -127,9 +127,9 @@ namespace BellaRia.Base
 
                     foreach (var e in sessions)
                     {
-                        var d = e.Value;
+                        var data = e.Value;
 
-                        if (d.info.IsExpired || ShouldRemoveSession(d))
+                        if (data.info.IsExpired || ShouldRemoveSession(data))
                         {
                             if (toRemove == null)
                             {
@@ -335,19 +335,19 @@ namespace BellaRia.Base
                 }
                 else
                 {
-                    SessionInfoData d = default;
-                    d.info = info;
+                    SessionInfoData newData = default;
+                    newData.info = info;
                     if (!localUpdate)
                     {
-                        d.lastExternalUpdate = info.LastUpdate;
+                        newData.lastExternalUpdate = info.LastUpdate;
                     }
 
-                    if (ShouldRemoveSession(d))
+                    if (ShouldRemoveSession(newData))
                     {
                         return;
                     }
 
-                    sessions.Add(id, d);
+                    sessions.Add(id, newData);
                     _sessionsChanged = true;
                     _sessionsAddedOrRemoved = true;
                     SessionAdded?.Invoke(info);
@@ -382,15 +382,15 @@ namespace BellaRia.Base
             lock (_lock)
             {
                 string id = sessionId.ToLowerInvariant();
-			    if (sessions.TryGetValue(id, out var d))
+			    if (sessions.TryGetValue(id, out var data))
                 {
-                    if (isLocalRemoval && !SessionInfo.IsTimestampExpired(d.lastExternalUpdate))
+                    if (isLocalRemoval && !SessionInfo.IsTimestampExpired(data.lastExternalUpdate))
                     {
                         // If we get a local removal but we got external updates recently, we won't remove the session, since it means someone else is about to be refreshing it.
                         UniLog.Log("Ignoring local removal for session: " + sessionId);
                         return;
                     }
-                    if (!isLocalRemoval && d.info.LastUpdate >= timestamp)
+                    if (!isLocalRemoval && data.info.LastUpdate >= timestamp)
                     {
                         return;
                     }
@@ -398,7 +398,7 @@ namespace BellaRia.Base
 
 				    _sessionsChanged = true;
                     _sessionsAddedOrRemoved = true;
-                    SessionRemoved?.Invoke(d.info);
+                    SessionRemoved?.Invoke(data.info);
                 }
                 else if (!_initialPublicSessionsFetched)
                 {

@@ -77,11 +77,11 @@ public class StorageManager : BellaRiaModule
         if (CurrentUser != null)
         {
             var ownerType = IdUtil.GetOwnerType(ownerId);
-            var _signedUserId = CurrentUserID;
+            var signedInUserId = CurrentUserID;
             foreach (var delay in storageUpdateDelays)
             {
                 await Task.Delay(TimeSpan.FromSeconds(delay)).ConfigureAwait(false);
-                if (CurrentUserID != _signedUserId)
+                if (CurrentUserID != signedInUserId)
                     break;
                 if (ownerType == OwnerType.User)
                     await UpdateCurrentUserStorage().ConfigureAwait(false);
@@ -103,11 +103,11 @@ public class StorageManager : BellaRiaModule
         {
             if (!_updatingStorage.TryAdd(kvp.Key, true))
                 continue;
-            var _ownerId = kvp.Key;
-            _storageDirty.TryRemove(_ownerId, out _);
+            var ownerId = kvp.Key;
+            _storageDirty.TryRemove(ownerId, out _);
             _ = Task.Run(async () =>
             {
-                await UpdateStorage(_ownerId).ConfigureAwait(false);
+                await UpdateStorage(ownerId).ConfigureAwait(false);
             });
         }
     }

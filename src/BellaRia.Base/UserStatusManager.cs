@@ -37,7 +37,7 @@ public class UserStatusManager : BellaRiaModule
     private UserStatus status;
     private DateTime lastSessionChangeTimestamp;
     private DateTime lastPublicKeyUpdateTimestamp;
-    private CancellationTokenSource publicKeyCancellationToken;
+    private CancellationTokenSource publicKeyCancellationSource;
     private bool _forceUpdate;
     private object _lock = new object();
 
@@ -87,16 +87,16 @@ public class UserStatusManager : BellaRiaModule
     {
         if ((DateTime.UtcNow - lastPublicKeyUpdateTimestamp).TotalHours < 6)
             return;
-        if (publicKeyCancellationToken != null)
+        if (publicKeyCancellationSource != null)
             return;
-        publicKeyCancellationToken = new CancellationTokenSource();
-        var token = publicKeyCancellationToken.Token;
-        var _status = status;
+        publicKeyCancellationSource = new CancellationTokenSource();
+        var token = publicKeyCancellationSource.Token;
+        var currentStatus = status;
         _ = Task.Run(async () =>
         {
             try
             {
-                var result = await Cloud.Users.UpdatePublicKey(_status.UserId, _status.UserSessionId, _status.PublicRSAKey).ConfigureAwait(false);
+                var result = await Cloud.Users.UpdatePublicKey(currentStatus.UserId, currentStatus.UserSessionId, currentStatus.PublicRSAKey).ConfigureAwait(false);
                 if (result.IsOK && !token.IsCancellationRequested)
                     lastPublicKeyUpdateTimestamp = DateTime.UtcNow;
             }
@@ -107,7 +107,7 @@ public class UserStatusManager : BellaRiaModule
             finally
             {
                 if (!token.IsCancellationRequested)
-                    publicKeyCancellationToken = null;
+                    publicKeyCancellationSource = null;
             }
         });
     }
@@ -136,12 +136,12 @@ public class UserStatusManager : BellaRiaModule
         // Update session data
         if (StatusSource != null && !shouldBeOffline)
         {
-            var _lastSessionChangeTimestamp = StatusSource.LastSessionChangeTimestamp;
-            var sessionChanges = _lastSessionChangeTimestamp != lastSessionChangeTimestamp;
+            var sourceSessionChangeTimestamp = StatusSource.LastSessionChangeTimestamp;
+            var sessionChanges = sourceSessionChangeTimestamp != lastSessionChangeTimestamp;
             if (anyChanges || sessionChanges)
             {
                 anyChanges |= StatusSource.UpdateSessions(status, anyChanges);
-                lastSessionChangeTimestamp = _lastSessionChangeTimestamp;
+                lastSessionChangeTimestamp = sourceSessionChangeTimestamp;
             }
         }
 
@@ -174,10 +174,10 @@ public class UserStatusManager : BellaRiaModule
         if (shouldBeOffline && wasOffline)
             return;
 
-        var _status = status;
+        var currentStatus = status;
         _ = Task.Run(async () =>
         {
-            await Cloud.HubClient.BroadcastStatus(_status, BroadcastTarget.ALL_CONTACTS).ConfigureAwait(false);
+            await Cloud.HubClient.BroadcastStatus(currentStatus, BroadcastTarget.ALL_CONTACTS).ConfigureAwait(false);
         });
     }
 
@@ -201,13 +201,13 @@ public class UserStatusManager : BellaRiaModule
 
     internal void SendStatusToUser(string userId)
     {
-        var _status = status;
-        UniLog.Log($"SendStatusToUser: {userId}. OnlineStatus: {_status?.OnlineStatus}");
-        if (_status == null || _status.OnlineStatus == OnlineStatus.Invisible)
+        var currentStatus = status;
+        UniLog.Log($"SendStatusToUser: {userId}. OnlineStatus: {currentStatus?.OnlineStatus}");
+        if (currentStatus == null || currentStatus.OnlineStatus == OnlineStatus.Invisible)
             return;
         _ = Task.Run(async () =>
         {
-            await Cloud.HubClient.BroadcastStatus(_status, BroadcastTarget.ToContact(userId)).ConfigureAwait(false);
+            await Cloud.HubClient.BroadcastStatus(currentStatus, BroadcastTarget.ToContact(userId)).ConfigureAwait(false);
         });
     }
 
@@ -223,10 +223,10 @@ public class UserStatusManager : BellaRiaModule
             SetStatusToOffline();
             if (!wasOffline)
             {
-                var _status = status;
+                var currentStatus = status;
                 sendStatus = Task.Run(async () =>
                 {
-                    await Cloud.HubClient.BroadcastStatus(_status, BroadcastTarget.ALL_CONTACTS).ConfigureAwait(false);
+                    await Cloud.HubClient.BroadcastStatus(currentStatus, BroadcastTarget.ALL_CONTACTS).ConfigureAwait(false);
                 });
             }
             else
@@ -255,8 +255,8 @@ public class UserStatusManager : BellaRiaModule
             return;
         }
 
-        publicKeyCancellationToken?.Cancel();
-        publicKeyCancellationToken = null;
+        publicKeyCancellationSource?.Cancel();
+        publicKeyCancellationSource = null;
         lastSessionChangeTimestamp = default;
         lastPublicKeyUpdateTimestamp = default;
         status = new UserStatus();
@@ -265,7 +265,7 @@ public class UserStatusManager : BellaRiaModule
         status.SessionType = StatusSource?.SessionType ?? UserSessionType.Unknown;
         status.IsMobile = StatusSource?.IsMobile ?? false;
         status.AppVersion = StatusSource?.AppVersion;
-        status.PublicRSAKey = (RSAParametersData)Cloud.Security.PublicKey;
+        status.PublicRSAKey = Cloud.Security.PublicKey;
         status.OnlineStatus = OnlineStatus.Offline;
         status.Sessions = [];
     }

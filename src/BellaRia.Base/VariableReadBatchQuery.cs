@@ -18,7 +18,7 @@ namespace BellaRia.Base
     {
         private CloudVariableManager variables;
 
-        public VariableReadBatchQuery(CloudVariableManager variables) : base(32, 0.25f)
+        public VariableReadBatchQuery(CloudVariableManager variables) : base(VariableReadRequest.MAX_BATCH_SIZE, 0.25f)
         {
             if (variables == null)
             {

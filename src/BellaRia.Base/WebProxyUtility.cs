@@ -199,8 +199,6 @@ public class WebProxyUtility
 
     private static RegistryProxyConfiguration? GetProxyConfigFromRegistry()
     {
-        var registryProxyConfiguration = default(RegistryProxyConfiguration);
-
         try
         {
             // A missing key leaves both values null through the null-conditional calls.
@@ -216,7 +214,7 @@ public class WebProxyUtility
                 return null;
             }
 
-            registryProxyConfiguration = RegistryProxyConfiguration.From(proxyServer, proxyOverride);
+            return RegistryProxyConfiguration.From(proxyServer, proxyOverride);
         }
         catch (Exception e)
         {
@@ -225,8 +223,6 @@ public class WebProxyUtility
             UniLog.Log("Error getting Proxy configuration from Registry: " + e.Message);
             return null;
         }
-
-        return registryProxyConfiguration;
     }
 
     /// <summary>
@@ -268,14 +264,14 @@ public class WebProxyUtility
     /// example, "*.example.com" gives "example.com", "10.1.*" gives "10.1.", and "*" gives an empty
     /// string that the caller drops.
     /// </summary>
-    private static string GetDomainFromProxyOverride(string domain)
+    private static string GetDomainFromProxyOverride(string proxyOverride)
     {
-        if (domain.Contains('<') && domain.Contains('>'))
+        if (proxyOverride.Contains('<') && proxyOverride.Contains('>'))
         {
             return null;
         }
 
-        var parts = domain.Split('*');
+        var parts = proxyOverride.Split('*');
 
         string rightMostNonWildcardPart = "";
 
